@@ -1,0 +1,323 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using Newtonsoft.Json;
+using RestSharp;
+
+namespace QuaviRa.Launcher;
+
+/// <summary>
+/// Process-wide singleton that holds the session state, the download services and the UI manager;
+/// reach it through Instance.
+/// </summary>
+public class Engine
+{
+    private static readonly object SyncRoot = new object();
+    private CancellationTokenSource _cancellationToken;
+    private static volatile Engine instance;
+
+    public UIManager UI { get; } = new UIManager();
+    public SyncService SyncService { get; } = new SyncService();
+    public ProcessService ProcessService { get; } = new ProcessService();
+    
+    public B2FileDownloader DownloadService { get; } = new B2FileDownloader(
+        "<B2_KEY_ID>", // Key ID
+        "<B2_APPLICATION_KEY>", // Application Key
+        "<B2_BUCKET_NAME>"); // Bucket Name
+    
+    public FileDownloader LanDownloadService { get; } = new FileDownloader();
+    public AccountsService AccountsService { get; } = new AccountsService();
+    public ServerModel SelectedServer { get; set; }
+
+    public string SelectedLanguageCode { get; set; } = "en-us";
+
+    public LanServerFinder LanFinder { get; set; } = new LanServerFinder();
+
+    public void Initialize()
+    {
+        try
+        {
+            if (UI?.LogsWindow != null)
+            {
+                var textBoxOutputter = new TextBoxOutputter(UI.LogsWindow.LogsText);
+
+                Console.SetOut(textBoxOutputter);
+                Console.SetError(textBoxOutputter);
+            }
+
+            Console.WriteLine("QuaviRa Installer launcher started");
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex);
+        }
+    }
+
+    /// <summary>
+    /// Double-checked lock: the volatile field makes the unlocked read see a fully built Engine,
+    /// and the lock stops two threads from both creating one.
+    /// </summary>
+    public static Engine Instance
+    {
+        get
+        {
+            if (instance == null)
+            {
+                lock (SyncRoot)
+                {
+                    if (instance == null)
+                    {
+                        instance = new Engine();
+                    }
+                }
+            }
+
+            return instance;
+        }
+    }
+
+    public bool DisableBuildsClick { get; set; }
+    public string Token { get; set; }
+    public bool TokenPassed { get; set; }
+
+    public string Username { get; set; }
+
+    public bool IsAdmin { get; set; }
+    public Guid? UserId { get; set; }
+
+    public string Email { get; set; }
+
+    public string RoomNumber { get; set; }
+
+    /// <summary>
+    /// Restarts the whole sync: any run still going is cancelled and its downloads stopped before a
+    /// new token source replaces the old one.
+    /// </summary>
+    public void IndexLocalFiles(bool cancel = false)
+    {
+        if (_cancellationToken != null)
+        {
+            _cancellationToken.Cancel();
+            StopAllDownloads();
+        }
+
+        _cancellationToken = new CancellationTokenSource();
+
+        // The token is checked only when the task is scheduled, not inside the async body, so a
+        // running index pass does not stop when the token is cancelled.
+        Task.Factory.StartNew(async () =>
+        {
+            Dispatcher.UIThread.Post(() => { });
+
+            UI.SetStatusText("Retrieving latest patch definition...");
+
+            var serverResult = SyncService.LoadLatestDefinition();
+
+            if (serverResult == null)
+            {
+                Dispatcher.UIThread.Post(() => { });
+
+                UI.SetStatusText("Error retrieving last version!");
+                return;
+            }
+
+            // Stops any B2 transfer left over before hashing starts, so files are not being
+            // rewritten while they are being hashed.
+            DownloadService.StopDownloads();
+
+            var localStructure = SyncService.ComputeLocalHashes(Configuration.OutputFolder, s =>
+            {
+                UI.SetStatusText(s);
+                Dispatcher.UIThread.Post(() => { });
+            }, (progress) =>
+            {
+                UI.SetProgress(progress);
+            });
+            
+            // Writes local.json by plain string concatenation, so OutputFolder must already end
+            // with a directory separator.
+            SyncService.StoreSyncFile(Configuration.OutputFolder + "local.json", localStructure);
+
+            UI.SetStatusText("Computing differences...");
+            var diff = SyncService.ComputeDiff(localStructure, serverResult);
+            // Total bytes of the changed files, the denominator for progress; if nothing changed
+            // it is 0 and the ratio below becomes NaN.
+            var totalSize = diff.Sum(p => p.FileSize);
+
+            UI.SetStatusText("Downloading...");
+
+            IsDownloading = true;
+            
+            if (Configuration.IsLan)
+            {
+                await LanDownloadService.DownloadFilesAsync(diff, Configuration.Credentials.UserName, Configuration.Credentials.Password,
+                    (progress) =>
+                    {
+                        // Integer division truncates to whole MiB, e.g. 5,767,168 bytes of
+                        // 10,485,760 shows "5Mb/10Mb".
+                        UI.SetStatusText($"Downloading from WoU.Box ({progress / 1024 / 1024:0}Mb/{totalSize / 1024 / 1024:0}Mb)");
+                        UI.SetProgress((float)progress / totalSize);
+                    },
+                    () =>
+                    {
+                        UI.SetStatusText("Update successful.");
+                        Console.WriteLine("Build download complete.");
+
+                        Instance.IsDownloadComplete = true;
+
+                        // The admin room view is built on the UI thread, so it goes through
+                        // Dispatcher.UIThread.Post.
+                        if (Instance.IsAdmin)
+                            Dispatcher.UIThread.Post(() =>
+                            {
+                                Instance.UI.MainWindow.DisplayAdminRoom();
+                            });
+                        else
+                            UI.ShowPlayButton();
+                    });
+            }
+            else
+            {
+                await DownloadService.DownloadFilesAsync(diff, Configuration.Credentials.UserName, Configuration.Credentials.Password,
+                    (progress) =>
+                    {
+                        UI.SetStatusText($"Downloading ({progress / 1024 / 1024:0}Mb/{totalSize / 1024 / 1024:0}Mb)");
+                        UI.SetProgress((float)progress / totalSize);
+                    },
+                    () =>
+                    {
+                        UI.SetStatusText("Update successful.");
+                        Console.WriteLine("Build download complete.");
+
+                        Instance.IsDownloadComplete = true;
+
+                        if (Instance.IsAdmin)
+                            Dispatcher.UIThread.Post(() =>
+                            {
+                                Instance.UI.MainWindow.DisplayAdminRoom();
+                            });
+                        else
+                            UI.ShowPlayButton();
+                    });
+            }
+        }, _cancellationToken.Token);
+    }
+
+    public bool IsDownloading {get; set;}
+    public bool IsDownloadComplete {get; set;}
+
+    /// <summary>
+    /// Each stop call is wrapped on its own so that a failure in one service still lets the other
+    /// stop.
+    /// </summary>
+    public void StopAllDownloads()
+    {
+        try
+        {
+            DownloadService.StopDownloads();
+        }catch { }
+        
+        try
+        {
+            LanDownloadService.StopDownloads();
+        }
+        catch { }
+    }
+
+    public void EnsureFileStructure()
+    {
+        try
+        {
+            Directory.CreateDirectory(Configuration.OutputFolder);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex);
+        }
+    }
+
+    /// <summary>
+    /// Runs the request on a pool thread and posts the result back to the UI thread; on failure the
+    /// callback receives the exception text, not a response body.
+    /// </summary>
+    private static void SendRequest(string url, Action<string> onComplete, string requestType, string postData = null,
+        Action<Exception> onException = null)
+    {
+        Task.Factory.StartNew(() =>
+        {
+            var output = GetContentFromURL(url, requestType, postData, onException);
+            Console.WriteLine("Output: " + output);
+
+            if (onComplete != null)
+                Dispatcher.UIThread.Post(() => { onComplete(output); });
+        });
+    }
+
+    public static void Get(string url, Action<string> onComplete, Action<Exception> onException = null)
+    {
+        Console.WriteLine("GET: " + url);
+        SendRequest(url, onComplete, "GET", null, onException);
+    }
+
+    public static void Post(string url, string postData, Action<string> onComplete, Action<Exception> onException = null)
+    {
+        Console.WriteLine("POST: " + url);
+        SendRequest(url, onComplete, "POST", postData, onException);
+    }
+
+    public void Log(string message)
+    {
+        UI.Log(message);
+    }
+
+    public static string GetContentFromURL(string url, string method = "GET", string postData = null, Action<Exception> onException = null)
+    {
+        try
+        {
+            var listRequest = (HttpWebRequest)WebRequest.Create(url);
+            listRequest.MaximumAutomaticRedirections = 4;
+            // In HttpWebRequest this limit is counted in kilobytes, so response headers may total
+            // about 4 KB.
+            listRequest.MaximumResponseHeadersLength = 4;
+            listRequest.Method = method;
+
+            listRequest.Credentials = CredentialCache.DefaultCredentials;
+            listRequest.UseDefaultCredentials = true;
+            listRequest.UserAgent = "UnityPlayer / 4.3.0f4(http://unity3d.com)";
+            listRequest.Timeout = 100000;
+            listRequest.PreAuthenticate = true;
+            
+            if (method == "POST" && postData != null)
+            {
+                listRequest.ContentType = "application/json";
+
+                // ASCII encoding turns any non-ASCII character in the JSON body into '?'.
+                var data = System.Text.Encoding.ASCII.GetBytes(postData); 
+
+                using (var stream = listRequest.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
+            }
+
+            var listResponse = (HttpWebResponse)listRequest.GetResponse();
+            var rfeader = new StreamReader(listResponse.GetResponseStream(), System.Text.Encoding.UTF8);
+            var result = rfeader.ReadToEnd();
+            listResponse.Close();
+            rfeader.Close();
+
+            return result;
+        }
+        catch (Exception e)
+        {
+            if (onException != null) onException(e);
+            // Errors are returned as a string instead of thrown, so callers cannot tell them apart
+            // from a real body by type alone.
+            return e.ToString();
+        }
+    }
+}

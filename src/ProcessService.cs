@@ -1,0 +1,196 @@
+using System;
+using System.Diagnostics;
+
+namespace QuaviRa.Launcher;
+
+public class ProcessService
+{
+    private bool _isLaunching = false;
+    private DateTime _lastLaunchUtc = DateTime.MinValue;
+    private Process _lastStartedProcess;
+
+    private static bool IsWindowsGameProcessRunning()
+    {
+        try
+        {
+            return Process.GetProcessesByName("QuaviRa").Length > 0;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public bool IsGameRunning()
+    {
+        try
+        {
+            if (_lastStartedProcess != null && !_lastStartedProcess.HasExited)
+            {
+                return true;
+            }
+
+            if (OperatingSystem.IsWindows())
+            {
+                return IsWindowsGameProcessRunning();
+            }
+
+            return false;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public void Launch(string path, string[] excludedFileNames)
+    {
+        var nowUtc = DateTime.UtcNow;
+        if (_isLaunching || (nowUtc - _lastLaunchUtc).TotalSeconds < 3)
+        {
+            Console.WriteLine("Launch request ignored (already launching or recently launched).");
+            return;
+        }
+
+        _isLaunching = true;
+        _lastLaunchUtc = nowUtc;
+
+        var gameFileName = OperatingSystem.IsMacOS() ? "wou.sh" : "QuaviRa.exe";
+        Console.WriteLine("Launching " + gameFileName + "...");
+
+        try
+        {
+            string extraArgs = "";
+            
+            if (!string.IsNullOrEmpty(Engine.Instance.RoomNumber))
+            {
+                extraArgs += "-room " + Engine.Instance.RoomNumber;
+            }
+            else if (!string.IsNullOrEmpty(Engine.Instance.Token))
+            {
+                extraArgs += $"-join {Engine.Instance.Token} -server Staging";
+            }
+
+            if (Engine.Instance.IsAdmin)
+            {
+                extraArgs += " -admin";
+            }
+            if (Configuration.IsLan)
+            {
+                extraArgs = "-lan " + Configuration.LanUrl;
+            }
+
+            if (!string.IsNullOrEmpty(Engine.Instance.Email))
+            {
+                extraArgs += " -email " + Engine.Instance.Email.ToString();
+            }
+
+            if (!string.IsNullOrWhiteSpace(Engine.Instance.SelectedLanguageCode))
+            {
+                extraArgs += " -language " + Engine.Instance.SelectedLanguageCode.ToString();
+            }
+
+            if ((Engine.Instance.SelectedServer != null) && (!string.IsNullOrWhiteSpace(Engine.Instance.SelectedServer.ServerUrl)))
+            {
+                extraArgs += " -server " + Engine.Instance.SelectedServer.Name;
+            }
+
+            extraArgs += " -l";
+
+            if (OperatingSystem.IsMacOS())
+            {
+                var binaryPath = FileUtils.FindFirstAppBundleBinary(path);
+                if (!string.IsNullOrEmpty(binaryPath))
+                {
+                    Console.WriteLine("Preparing macOS app binary: " + binaryPath);
+                    // Ensure the .app is executable and not quarantined.
+                    try
+                    {
+                        var macosDir = Path.GetDirectoryName(binaryPath);
+                        if (!string.IsNullOrEmpty(macosDir))
+                        {
+                            var chmod = new ProcessStartInfo
+                            {
+                                FileName = "/bin/chmod",
+                                Arguments = $"-R a+x \"{macosDir}\"",
+                                WorkingDirectory = path
+                            };
+                            var p = Process.Start(chmod);
+                            p?.WaitForExit(2000);
+
+                            var appBundle = Path.GetFullPath(Path.Combine(macosDir, "..", ".."));
+                            var xattr = new ProcessStartInfo
+                            {
+                                FileName = "/usr/bin/xattr",
+                                Arguments = $"-r -d com.apple.quarantine \"{appBundle}\"",
+                                WorkingDirectory = path
+                            };
+                            var p2 = Process.Start(xattr);
+                            p2?.WaitForExit(2000);
+                        }
+                    }
+                    catch
+                    {
+                        // Ignore chmod/xattr failures; launch may still work.
+                    }
+
+                    Console.WriteLine("Executing " + binaryPath + " " + extraArgs);
+                    _lastStartedProcess = Process.Start(new ProcessStartInfo
+                    {
+                        FileName = binaryPath,
+                        Arguments = extraArgs,
+                        WorkingDirectory = path
+                    });
+                }
+                else
+                {
+                    var runFile = FileUtils.FindFirstFile(path, "wou.sh", excludedFileNames);
+                    Console.WriteLine("Executing " + runFile + " " + extraArgs);
+                    // Ensure the bash launcher is executable before running it.
+                    try
+                    {
+                        var chmod = new ProcessStartInfo
+                        {
+                            FileName = "/bin/chmod",
+                            Arguments = "+x \"" + runFile + "\"",
+                            WorkingDirectory = path
+                        };
+                        var p = Process.Start(chmod);
+                        p?.WaitForExit(2000);
+                    }
+                    catch 
+                    {
+                        // Ignore chmod failures; launch may still work.
+                    }
+                    _lastStartedProcess = Process.Start(new ProcessStartInfo
+                    {
+                        FileName = "/bin/bash",
+                        Arguments = $"\"{runFile}\" {extraArgs}",
+                        WorkingDirectory = path
+                    });
+                }
+            }
+            else
+            {
+                string runFile = FileUtils.FindFirstFile(path, "QuaviRa.exe", excludedFileNames);
+
+                Console.WriteLine("Executing " + runFile + " " + extraArgs);
+                _lastStartedProcess = Process.Start(new ProcessStartInfo
+                {
+                    FileName = runFile,
+                    Arguments = extraArgs,
+                    WorkingDirectory = path
+                });
+
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex);
+        }
+        finally
+        {
+            _isLaunching = false;
+        }
+    }
+}
