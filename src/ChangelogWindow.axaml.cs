@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using TheArtOfDev.HtmlRenderer.Avalonia;
-using QuaviRa.Logging;
 
 namespace QuaviRa.Launcher
 {

@@ -97,7 +97,7 @@ public class Engine
     /// Restarts the whole sync: any run still going is cancelled and its downloads stopped before a
     /// new token source replaces the old one.
     /// </summary>
-    public void IndexLocalFiles(bool cancel = false)
+    public void IndexLocalFiles(bool IsIncremental = false)
     {
         if (_cancellationToken != null)
         {

@@ -43,7 +43,7 @@ public class ProcessService
         }
     }
 
-    public void Launch(string path, string[] excludedFileNames)
+    public void Launch(string path, params string[] excludedFileNames)
     {
         var nowUtc = DateTime.UtcNow;
         if (_isLaunching || (nowUtc - _lastLaunchUtc).TotalSeconds < 3)

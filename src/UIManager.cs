@@ -39,7 +39,7 @@ public class UIManager
                     {
                         new ButtonDefinition { Name = "Close", IsCancel = true },
                     },
-                    SystemDecorations = Avalonia.Controls.SystemDecorations.None,
+                    WindowDecorations = Avalonia.Controls.WindowDecorations.None,
                     ShowInCenter = true,
                     Topmost = true,
                     WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen

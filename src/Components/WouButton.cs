@@ -10,7 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using static Avalonia.Markup.Declarative.Builders;
 
 namespace QuaviRa.Launcher.Components;
 

@@ -9,9 +9,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
-using QuaviRa.Games;
 using QuaviRa.Launcher.Components;
-using QuaviRa.Launcher.Models;
 
 namespace QuaviRa.Launcher.Views;
 
@@ -62,7 +60,7 @@ public partial class BuildButton : UserControl
             }
             // The tooltip always keeps the raw value, so the exact timestamp stays visible behind
             // the relative text.
-            DateLabel!.ToolTip(value);
+            DateLabel!.ToolTip_Tip(value);
         }
     }
     public string Details

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Markup.Declarative;
@@ -83,7 +84,7 @@ public class LanConnectPanel : ViewBase
                     .MaxLines(28)
                     .IsVisible(false)
                     .Text("")
-                    .HorizontalScrollBarVisibility(Avalonia.Controls.Primitives.ScrollBarVisibility.Visible),
+                    .ScrollViewer_HorizontalScrollBarVisibility(Avalonia.Controls.Primitives.ScrollBarVisibility.Visible),
 
                 new WouButton()
                     .Caption(Localization.T("ConnectManually"))

@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Declarative;
 using QuaviRa.Launcher.Components;
-using static Avalonia.Markup.Declarative.Builders;
 
 namespace QuaviRa.Launcher.Views;
 
@@ -22,11 +21,11 @@ public class RoomLoginPanel : ViewBase
 			.HorizontalAlignment(HorizontalAlignment.Center).Margin(0, 96, 0, 0).Classes("header"),
 			new TextBlock().Text(Localization.T("WoUCode")).HorizontalAlignment(HorizontalAlignment.Left)
 				.Margin(5, 60, 0, 0).Classes("label"),
-			new TextBox().Ref(ref _roomCode).Name("RoomCodeBox").MaxLines(1).Margin(0, 5, 0, 0)
+			new TextBox().Ref(out _roomCode).Name("RoomCodeBox").MaxLines(1).Margin(0, 5, 0, 0)
 				.Classes("customBackground"),
-			new TextBlock().Ref(ref _errorLabel).Name("ErrorLabel").HorizontalAlignment(HorizontalAlignment.Center)
+			new TextBlock().Ref(out _errorLabel).Name("ErrorLabel").HorizontalAlignment(HorizontalAlignment.Center)
 				.Margin(0, 5, 0, 0).Classes("errorLabel").Text(""),
-			new WouButton().Margin(new(0, 15, 0, 0)).Caption(Localization.T("Play")).OnClick(OnLoginClicked),
+			new WouButton().Margin(0, 15, 0, 0).Caption(Localization.T("Play")).OnClick(OnLoginClicked),
 			new Button().HorizontalAlignment(HorizontalAlignment.Center).Margin(0, 5, 0, 0).Classes("UnderlineButton")
 				.Content("Admin Login").OnClick(_ => OnCredentialsLoginClicked()));
 
