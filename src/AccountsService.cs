@@ -35,9 +35,8 @@ public class AccountsService
             {
                 var content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json");
         
-                // Only WebException is caught; HttpClient reports network failures as
-                // HttpRequestException, which escapes and faults the task instead of rejecting the
-                // promise.
+                // HttpClient reports an unreachable server as HttpRequestException, which rejects
+                // the promise.
                 HttpResponseMessage response = await client.PostAsync(Configuration.AuthenticationEndpoint, content);
 
                 if (response.IsSuccessStatusCode)
@@ -81,7 +80,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (WebException e)
+            catch (HttpRequestException e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);
@@ -147,7 +146,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (WebException e)
+            catch (HttpRequestException e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);
@@ -213,7 +212,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (WebException e)
+            catch (HttpRequestException e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);
@@ -293,7 +292,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (WebException e)
+            catch (HttpRequestException e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);

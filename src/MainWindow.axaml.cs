@@ -24,6 +24,7 @@ public partial class MainWindow : Window
         // in a separator. A single Replace pass, so a run of three or more slashes still leaves a
         // "//".
         Configuration.OutputFolder = Configuration.OutputFolder.Replace('\\', '/').Replace("//", "/");
+        Engine.Instance.EnsureFileStructure();
 
         // Start state is the login view, with the builds, admin and overlay panels hidden until a
         // Display method shows one.
