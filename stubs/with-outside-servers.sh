@@ -5,15 +5,19 @@
 # The WoU Box answers at the stand-in's own address and at this machine's first IPv4 address (port
 # 80), which the launcher's automatic search reaches through the proxy. The build folder is served
 # from a scratch copy, exported as OUTSIDE_SERVERS_BUILD; OUTSIDE_SERVERS_ARGS passes more options
-# (--box-only: only the WoU Box answers). The stand-in's log is exported as OUTSIDE_SERVERS_LOG.
+# (--box-only: only the WoU Box answers; --box HOST[:PORT]: the box answers there instead). The
+# stand-in's log is exported as OUTSIDE_SERVERS_LOG.
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 work=$(mktemp -d)
 cp -a "$here/build" "$work/build"
 port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
-boxes=(--box "127.0.0.1:$port")
-lan_ip=$(hostname -I 2>/dev/null | tr ' ' '\n' | grep -m1 -E '^[0-9]+(\.[0-9]+){3}$')
-[ -n "$lan_ip" ] && boxes+=(--box "$lan_ip")
+boxes=()
+if [[ " ${OUTSIDE_SERVERS_ARGS:-} " != *" --box "* ]]; then
+  boxes=(--box "127.0.0.1:$port")
+  lan_ip=$(hostname -I 2>/dev/null | tr ' ' '\n' | grep -m1 -E '^[0-9]+(\.[0-9]+){3}$')
+  [ -n "$lan_ip" ] && boxes+=(--box "$lan_ip")
+fi
 # shellcheck disable=SC2086
 python3 "$here/outside_servers.py" --port "$port" --cert-dir "$work" --build "$work/build" "${boxes[@]}" \
   ${OUTSIDE_SERVERS_ARGS:-} > "$work/outside_servers.log" 2>&1 &

@@ -22,6 +22,8 @@ namespace QuaviRa.Tests;
 /// </summary>
 public static class LauncherSession
 {
+    private static DateTime _lastLaunch;
+
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static string GameFolder => Path.Combine(AppContext.BaseDirectory, "Game");
@@ -38,6 +40,11 @@ public static class LauncherSession
     /// </summary>
     public static MainWindow Start(bool waitForSync = true)
     {
+        // ProcessService ignores a launch within three seconds of the one before.
+        var sinceLaunch = DateTime.UtcNow - _lastLaunch;
+        if (sinceLaunch < TimeSpan.FromSeconds(3.2))
+            Thread.Sleep(TimeSpan.FromSeconds(3.2) - sinceLaunch);
+
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("https_proxy")))
             throw new InvalidOperationException("Run the tests through stubs/with-outside-servers.sh");
 
@@ -88,6 +95,7 @@ public static class LauncherSession
     {
         var file = Path.Combine(GameFolder, "launch-args.txt");
         WaitUntil(() => File.Exists(file) && File.ReadAllText(file).Length > 0);
+        _lastLaunch = DateTime.UtcNow;
         return File.ReadAllText(file).Trim();
     }
 
