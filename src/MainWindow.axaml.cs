@@ -42,6 +42,15 @@ public partial class MainWindow : Window
 
         InitializeTopRightControls();
         Localization.LanguageChanged += ApplyLocalization;
+
+        // A token from a wou:// start argument signs in without typing.
+        if (Engine.Instance.TokenPassed)
+            LoginWithPassedToken();
+    }
+
+    private async void LoginWithPassedToken()
+    {
+        (await Engine.Instance.AccountsService.LoginWithToken(Engine.Instance.Token)).Then(DisplayBuilds);
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)

@@ -83,6 +83,8 @@ public class SyncService
         }
     }
 
+    private static readonly object LatestDefinitionTempLock = new();
+
     public void LoadLatestDefinitionTemp(DeployChannel channel, Action<SyncFileStructure> action)
     {
         Task.Factory.StartNew(() =>
@@ -93,13 +95,18 @@ public class SyncService
                 string latestJsonName = "latest.json";
                 string latestJsonDef;
                 var outStr = latestJsonName;
-                if (Configuration.IsLan)
+                // Every channel button loads its definition at once into the same local file, so
+                // one download runs at a time.
+                lock (LatestDefinitionTempLock)
                 {
-                    var downloader = new FileDownloader();
-                    latestJsonDef = downloader.DownloadFileToPathAndReadContentAsync(latestJsonName, outStr, Configuration.GetCredentials(channel).UserName, Configuration.GetCredentials(channel).Password).GetAwaiter().GetResult();
+                    if (Configuration.IsLan)
+                    {
+                        var downloader = new FileDownloader();
+                        latestJsonDef = downloader.DownloadFileToPathAndReadContentAsync(latestJsonName, outStr, Configuration.GetCredentials(channel).UserName, Configuration.GetCredentials(channel).Password).GetAwaiter().GetResult();
+                    }
+                    else
+                        latestJsonDef = Engine.Instance.DownloadService.DownloadFileToPathAndReadContentAsync(latestJsonName, outStr).GetAwaiter().GetResult();
                 }
-                else
-                    latestJsonDef = Engine.Instance.DownloadService.DownloadFileToPathAndReadContentAsync(latestJsonName, outStr).GetAwaiter().GetResult();
                 if (!string.IsNullOrEmpty(latestJsonDef))
                     latestRemoteSyncFileDef = JsonConvert.DeserializeObject<SyncFileStructure>(latestJsonDef);
             }

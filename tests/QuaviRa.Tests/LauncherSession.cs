@@ -36,9 +36,9 @@ public static class LauncherSession
 
     /// <summary>
     /// A fresh session on an earlier install: Game/ holds an older, executable QuaviRa.exe and
-    /// nothing else. Waits until the start-up sync is done.
+    /// nothing else. Waits until the start-up sync is done, unless told not to.
     /// </summary>
-    public static MainWindow Start(bool waitForSync = true)
+    public static MainWindow Start(bool waitForSync = true, string? wouToken = null)
     {
         // ProcessService ignores a launch within three seconds of the one before.
         var sinceLaunch = DateTime.UtcNow - _lastLaunch;
@@ -51,14 +51,16 @@ public static class LauncherSession
         var engine = Engine.Instance;
         engine.AccountsService.Signout();
         engine.RoomNumber = null;
-        engine.Token = null;
-        engine.TokenPassed = false;
+        // As Program.Main does for a wou://join?t=TOKEN start argument.
+        engine.Token = wouToken;
+        engine.TokenPassed = wouToken != null;
         engine.IsDownloading = false;
         engine.IsDownloadComplete = false;
         engine.DisableBuildsClick = false;
         engine.SelectedServer = null;
         Configuration.IsLan = false;
         Configuration.LanUrl = "";
+        engine.SelectedLanguageCode = "en-us";
         Localization.SetLanguage("en-us");
         File.Delete("woubox.txt");
 
