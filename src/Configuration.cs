@@ -117,7 +117,7 @@ public static class Configuration
 			buildPath = buildPath.Replace("-tsg", "");
 		}
 
-		if (IsLan && channel is DeployChannel.Nightly) {
+		if (IsLan) {
 			// windows-tsg zu windows mappen
 			return Path.Combine(LanUrl, "content/"+buildPath + "/");
 		}

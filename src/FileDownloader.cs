@@ -106,10 +106,11 @@ public class FileDownloader
                 return null;
             }
 
-            await using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None,
+            // The file is closed before it is read back.
+            await using (var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None,
                 bufferSize: DownloadBufferSize,
-                useAsync: true);
-            await responseStream.CopyToAsync(fileStream);
+                useAsync: true))
+                await responseStream.CopyToAsync(fileStream);
             
             return await File.ReadAllTextAsync(localPath);
         }

@@ -16,7 +16,6 @@ import hmac
 import json
 import os
 import secrets
-import shutil
 import ssl
 import subprocess
 import tempfile
@@ -108,10 +107,12 @@ def manifest(build):
         for name in sorted(names):
             path = os.path.join(folder, name)
             stat = os.stat(path)
+            digest = hashlib.md5()
             with open(path, "rb") as f:
-                digest = hashlib.md5(f.read()).hexdigest()
+                while chunk := f.read(1024 * 1024):
+                    digest.update(chunk)
             newest = max(newest, stat.st_mtime)
-            files.append({"FileName": os.path.relpath(path, build).replace(os.sep, "/"), "Hash": digest,
+            files.append({"FileName": os.path.relpath(path, build).replace(os.sep, "/"), "Hash": digest.hexdigest(),
                           "FileSize": stat.st_size, "LastModified": iso(stat.st_mtime)})
     return {"Files": files, "TotalSize": sum(f["FileSize"] for f in files), "BuildDate": iso(newest)}
 
@@ -232,7 +233,13 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         try:
             with open(path, "rb") as f:
-                shutil.copyfileobj(f, self.wfile, 1024 * 1024)
+                started = time.monotonic()
+                sent = 0
+                while chunk := f.read(1024 * 1024):
+                    self.wfile.write(chunk)
+                    sent += len(chunk)
+                    # No faster than the link's rate, as over a real network.
+                    time.sleep(max(0.0, sent / self.server.rate - (time.monotonic() - started)))
             self.wfile.flush()
         except (BrokenPipeError, ConnectionResetError, ssl.SSLError):
             self.close_connection = True
@@ -243,12 +250,21 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        self.wfile.write(body)
-        self.wfile.flush()
+        try:
+            self.wfile.write(body)
+            self.wfile.flush()
+        except (BrokenPipeError, ConnectionResetError):
+            self.close_connection = True
 
     def log_message(self, format, *args):
         host = f"{self.tunnel_host} " if self.tunnel_host else ""
         print(f"{self.log_date_time_string()} {host}{format % args}", flush=True)
+
+
+class Server(ThreadingHTTPServer):
+    daemon_threads = True
+    # Room for the WoU Box search's twenty requests at once.
+    request_queue_size = 128
 
 
 def main():
@@ -258,6 +274,7 @@ def main():
                         help="HOST[:PORT] where the WoU Box answers (repeatable; default: this stand-in's own address)")
     parser.add_argument("--box-only", action="store_true", help="only the WoU Box answers, as on a network with only the box")
     parser.add_argument("--build", default=os.path.join(HERE, "build"), help="the build folder that is served")
+    parser.add_argument("--rate", type=float, default=64, help="MB per second at most for a file's download")
     parser.add_argument("--cert-dir", default=os.path.join(tempfile.gettempdir(), "quavira-outside-servers"),
                         help="where the TLS certificate is made, or kept from an earlier start")
     args = parser.parse_args()
@@ -270,14 +287,14 @@ def main():
                         "-addext", "subjectAltName=" + ",".join("DNS:" + h for h in sorted(TLS_HOSTS))],
                        check=True, capture_output=True)
 
-    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    server.daemon_threads = True
+    server = Server(("127.0.0.1", args.port), Handler)
     server.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     server.tls.load_cert_chain(cert, key)
     own = f"127.0.0.1:{server.server_address[1]}"
     server.boxes = {b if ":" in b else b + ":80" for b in args.box} or {own}
     server.box_only = args.box_only
     server.build = os.path.abspath(args.build)
+    server.rate = args.rate * 1024 * 1024
     server.accounts = Accounts(os.path.join(HERE, "users.json"))
     server.b2_token = "b2-" + secrets.token_hex(16)
     print(f"outside-servers stand-in on http://{own}/ (certificate {cert}); WoU Box at "

@@ -2,8 +2,9 @@
 # Runs a command with the launcher's outside servers played by the stand-in (stubs/outside_servers.py):
 # starts it on a free loopback port, waits until it answers, runs CMD with http_proxy, https_proxy
 # and SSL_CERT_FILE pointing at it, and stops it after. Usage: stubs/with-outside-servers.sh CMD...
-# The WoU Box answers at the stand-in's own address and at this machine's first IPv4 address (port
-# 80), which the launcher's automatic search reaches through the proxy. The build folder is served
+# The WoU Box answers at the stand-in's own address and at the last address of the /24 range of this
+# machine's first IPv4 address (port 80), which the launcher's automatic search reaches, through the
+# proxy, after every other address of the range. The build folder is served
 # from a scratch copy, exported as OUTSIDE_SERVERS_BUILD; OUTSIDE_SERVERS_ARGS passes more options
 # (--box-only: only the WoU Box answers; --box HOST[:PORT]: the box answers there instead). The
 # stand-in's log is exported as OUTSIDE_SERVERS_LOG.
@@ -16,7 +17,7 @@ boxes=()
 if [[ " ${OUTSIDE_SERVERS_ARGS:-} " != *" --box "* ]]; then
   boxes=(--box "127.0.0.1:$port")
   lan_ip=$(hostname -I 2>/dev/null | tr ' ' '\n' | grep -m1 -E '^[0-9]+(\.[0-9]+){3}$')
-  [ -n "$lan_ip" ] && boxes+=(--box "$lan_ip")
+  [ -n "$lan_ip" ] && boxes+=(--box "${lan_ip%.*}.254")
 fi
 # shellcheck disable=SC2086
 python3 "$here/outside_servers.py" --port "$port" --cert-dir "$work" --build "$work/build" "${boxes[@]}" \

@@ -181,6 +181,8 @@ public class LanServerFinder
                 testIp = "localhost";
             }
 
+            // No token here: a task cancelled before it starts would make Task.WhenAll throw once
+            // the box is found; each check returns at once after a cancel instead.
             tasks.Add(Task.Run(async () =>
             {
                 await semaphore.WaitAsync();
@@ -200,7 +202,7 @@ public class LanServerFinder
                         try { ScanProgressChanged?.Invoke(percent); } catch { }
                     }
                 }
-            }, token));
+            }));
         }
 
         await Task.WhenAll(tasks);

@@ -48,7 +48,7 @@ public class OnlineTests
     {
         var big = Path.Combine(ServedBuild, "Data", "big.dat");
         using (var file = File.Create(big))
-            file.SetLength(256L * 1024 * 1024);
+            file.SetLength(128L * 1024 * 1024);
         try
         {
             var window = Start(waitForSync: false);
@@ -62,10 +62,12 @@ public class OnlineTests
 
             Assert.True(window.LoginControl.IsVisible);
             Assert.False(window.BuildsControl.IsVisible);
+            // A write already under way may still land; after it the file no longer grows.
+            Thread.Sleep(300);
             var size = new FileInfo(local).Length;
             Thread.Sleep(1000);
             Assert.Equal(size, new FileInfo(local).Length);
-            Assert.True(size < 256L * 1024 * 1024);
+            Assert.True(size < 128L * 1024 * 1024);
             Assert.False(Engine.Instance.IsDownloadComplete);
         }
         finally

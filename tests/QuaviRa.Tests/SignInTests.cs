@@ -83,7 +83,7 @@ public class SignInTests
     {
         var big = Path.Combine(ServedBuild, "Data", "big.dat");
         using (var file = File.Create(big))
-            file.SetLength(256L * 1024 * 1024);
+            file.SetLength(128L * 1024 * 1024);
         MainWindow window;
         try
         {
@@ -92,8 +92,7 @@ public class SignInTests
             // index pass.
             Assert.True(SpinWait.SpinUntil(() => Engine.Instance.IsDownloading, 30000));
             SignIn(window, "admin-secret");
-            WaitUntil(() => window.BuildsControl.IsVisible || window.AdminRoomPanel.IsVisible);
-            Assert.True(window.BuildsControl.Progress.IsVisible);
+            WaitUntil(() => window.BuildsControl.IsVisible && window.BuildsControl.Progress.IsVisible);
             WaitUntil(() => window.AdminRoomPanel.IsVisible);
         }
         finally
