@@ -152,7 +152,7 @@ public partial class MainWindow : Window
 
     private void ChangelogClicked(object sender, RoutedEventArgs e)
     {
-
+        DisplayChangelog(Constants.ChangelogProviderUrl);
     }
 
     private void OnLanConnectClicked(object sender, RoutedEventArgs e)

@@ -15,6 +15,7 @@ public class UIManager
     public void InjectMainWindow(MainWindow window)
     {
         MainWindow = window;
+        LogsWindow = new LogsWindow();
     }
 
     public void SetStatusText(string text)
