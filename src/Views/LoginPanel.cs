@@ -19,7 +19,7 @@ public class LoginPanel : ViewBase
 
 	protected override object Build() => new StackPanel().Orientation(Orientation.Vertical).Width(260)
 		.VerticalAlignment(VerticalAlignment.Top).Children(new TextBlock().Text(Localization.T("Login"))
-			.HorizontalAlignment(HorizontalAlignment.Center).Margin(0, 96, 0, 0).Classes("header"),
+			.HorizontalAlignment(HorizontalAlignment.Center).Margin(0, 64, 0, 0).Classes("header"),
 			new TextBlock().Text(Localization.T("Username")).HorizontalAlignment(HorizontalAlignment.Left)
 				.Margin(5, 20, 0, 0).Classes("label"),
 			new TextBox().Ref(out _username).Name("UsernameBox").MaxLines(1).Margin(0, 5, 0, 0)
