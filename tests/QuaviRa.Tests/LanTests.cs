@@ -13,9 +13,6 @@ public class LanTests
 {
     private static string BoxUrl => $"http://{ProxyAddress}/";
 
-    private static int CountInStandInLog(string text) =>
-        File.ReadAllText(Environment.GetEnvironmentVariable("OUTSIDE_SERVERS_LOG")!).Split(text).Length - 1;
-
     /// <summary>Connects to the WoU Box and, before the search can find one, switches to the manual address.</summary>
     private static LanConnectPanel ConnectManually(MainWindow window)
     {
@@ -115,7 +112,7 @@ public class LanTests
         Assert.Equal(1, CountInStandInLog($"GET {BoxUrl}content/linux/Data/level1.dat"));
         Assert.Contains(statuses, s => s.StartsWith("Downloading from WoU.Box ("));
 
-        window.BuildsControl.PlayButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(window.BuildsControl, "Play");
         Assert.Equal($"-lan {BoxUrl} -language en-us -server Global -l", LaunchArguments());
     }
 

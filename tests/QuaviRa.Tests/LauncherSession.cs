@@ -78,6 +78,18 @@ public static class LauncherSession
         return window;
     }
 
+    /// <summary>Puts a 128 MiB file into the served build, so that its download takes a while.</summary>
+    public static string PublishLargeFile()
+    {
+        var path = Path.Combine(ServedBuild, "Data", "big.dat");
+        using (var file = File.Create(path))
+            file.SetLength(128L * 1024 * 1024);
+        return path;
+    }
+
+    public static int CountInStandInLog(string text) =>
+        File.ReadAllText(Environment.GetEnvironmentVariable("OUTSIDE_SERVERS_LOG")!).Split(text).Length - 1;
+
     public static void WaitUntil(Func<bool> condition, int seconds = 30)
     {
         var watch = Stopwatch.StartNew();

@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using QuaviRa.Launcher;
 using Xunit;
 using static QuaviRa.Tests.LauncherSession;
@@ -46,9 +48,7 @@ public class OnlineTests
     [AvaloniaFact]
     public void Cancel_stops_the_download_and_Back_signs_out_to_the_login_view()
     {
-        var big = Path.Combine(ServedBuild, "Data", "big.dat");
-        using (var file = File.Create(big))
-            file.SetLength(128L * 1024 * 1024);
+        var big = PublishLargeFile();
         try
         {
             var window = Start(waitForSync: false);
@@ -94,17 +94,16 @@ public class OnlineTests
         var window = Start();
 
         window.LanguageDropdown.SelectedIndex = 3;
-        WaitUntil(() => true);
+        WaitUntil(() => window.LoginControl.RoomLoginPanel.GetLogicalDescendants().OfType<TextBlock>().First().Text == "WoU-Code eingeben");
+        Assert.NotNull(ButtonShowing(window, "Spielen"));
         Assert.Equal("Mit WoU Box verbinden", window.LanConnectButton.Content);
         Assert.Equal("Bitte warten Sie, während das Spiel heruntergeladen wird", window.BuildsControl.TitleLabel.Text);
-        Assert.NotNull(ButtonShowing(window, "Spielen"));
 
         window.ServerDropdownTop.SelectedIndex = 1;
         LogInWithRoomCode(window, "WOU1");
 
         Assert.EndsWith("-language de -server Brazil -l", LaunchArguments());
-        Assert.Contains("POST http://203.0.113.6//users/LoginWithFirstNotConnectedUser",
-            File.ReadAllText(Environment.GetEnvironmentVariable("OUTSIDE_SERVERS_LOG")!));
+        Assert.Equal(1, CountInStandInLog("POST http://203.0.113.6//users/LoginWithFirstNotConnectedUser"));
     }
 
     [AvaloniaFact]

@@ -30,7 +30,7 @@ public class SignInTests
 
         SignIn(window, "admin-secret");
         WaitUntil(() => window.BuildsControl.IsVisible && window.BuildsControl.PlayButton.IsVisible);
-        window.BuildsControl.PlayButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Click(window.BuildsControl, "Play");
         Assert.Matches(@"^-join \S+ -server Staging -admin -email admin@quavira\.example -language en-us -server Global -l$", LaunchArguments());
 
         // After Back no download runs, so the builds view offers the channels.
@@ -75,15 +75,12 @@ public class SignInTests
 
         Click(window.EulaWindow, "x");
         Assert.False(window.EulaPanel.IsVisible);
-
     }
 
     [AvaloniaFact]
     public void Admin_room_opens_when_the_start_up_download_ends_and_plays_the_chosen_code()
     {
-        var big = Path.Combine(ServedBuild, "Data", "big.dat");
-        using (var file = File.Create(big))
-            file.SetLength(128L * 1024 * 1024);
+        var big = PublishLargeFile();
         MainWindow window;
         try
         {
@@ -139,12 +136,9 @@ public class SignInTests
         var refusals = CountInStandInLog("loginwithtoken");
         var refused = Start(wouToken: issued.Remove(issued.Length - 4) + "AAAA");
         WaitUntil(() => CountInStandInLog("loginwithtoken") > refusals);
-        Thread.Sleep(500);
-        WaitUntil(() => true);
+        var settled = DateTime.UtcNow.AddMilliseconds(500);
+        WaitUntil(() => DateTime.UtcNow > settled);
         Assert.True(refused.LoginControl.IsVisible);
         Assert.False(refused.BuildsControl.IsVisible);
     }
-
-    private static int CountInStandInLog(string text) =>
-        File.ReadAllText(Environment.GetEnvironmentVariable("OUTSIDE_SERVERS_LOG")!).Split(text).Length - 1;
 }
