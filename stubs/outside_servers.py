@@ -154,7 +154,7 @@ class Handler(BaseHTTPRequestHandler):
             host, target = self.headers.get("Host", ""), self.path
         path, _, query = target.partition("?")
         path = unquote(path).lstrip("/")
-        name = host.rsplit(":", 1)[0] if ":" in host else host
+        name = host.rsplit(":", 1)[0]
         if not self.tunnel_host and (host if ":" in host else host + ":80") in self.server.boxes:
             return self.box(method, path)
         if self.server.box_only:
