@@ -26,6 +26,7 @@ public class B2FileDownloader : IDisposable
     /// </summary>
     private const int DownloadBufferSize = 253 * 1024;
     private bool _wasCancelled = false;
+    private bool _failed;
     
     private readonly string _keyId;
     private readonly string _applicationKey;
@@ -50,8 +51,8 @@ public class B2FileDownloader : IDisposable
     }
     
     /// <summary>
-    /// onComplete runs even after a failed run, and after a failed authentication, unless
-    /// StopDownloads was called; a failed file does not stop the others.
+    /// onComplete runs only after a run in which every file arrived, unless StopDownloads was
+    /// called; a failed file does not stop the others, and a failed run sets the status instead.
     /// </summary>
     public async Task DownloadFilesAsync(List<SyncFileItem> files, string username, string password, Action<long> progressCallback, Action onComplete)
     {
@@ -65,6 +66,7 @@ public class B2FileDownloader : IDisposable
         try
         {
             _wasCancelled = false;
+            _failed = false;
             
             // Authenticates only once; the stored token is reused until the process ends and is
             // never refreshed on expiry.
@@ -74,6 +76,7 @@ public class B2FileDownloader : IDisposable
                 if (!authenticated)
                 {
                     Console.WriteLine("B2 Authentication failed");
+                    _failed = true;
                     return;
                 }
             }
@@ -106,13 +109,19 @@ public class B2FileDownloader : IDisposable
         catch (Exception ex)
         {
             Console.WriteLine($"Error in B2 download: {ex}");
+            _failed = true;
         }
         finally
         {
             _cancellationTokenSource?.Dispose();
             _cancellationTokenSource = null;
             
-            if (!_wasCancelled)
+            if (!_wasCancelled && _failed)
+            {
+                Engine.Instance.IsDownloading = false;
+                Engine.Instance.UI.SetStatusText("Download failed!");
+            }
+            else if (!_wasCancelled)
                 onComplete.Invoke();
         }
     }
@@ -127,9 +136,9 @@ public class B2FileDownloader : IDisposable
             var request = new HttpRequestMessage(HttpMethod.Get, "https://api.backblazeb2.com/b2api/v2/b2_authorize_account");
             request.Headers.Add("Authorization", "Basic " + authValue);
             
-            // The token source can be null here when this is called from
-            // DownloadFileToPathAndReadContentAsync outside a run.
-            var response = await _httpClient.SendAsync(request, _cancellationTokenSource.Token);
+            // Outside a run, when DownloadFileToPathAndReadContentAsync calls this after a run has
+            // ended, there is no token source and the request cannot be cancelled.
+            var response = await _httpClient.SendAsync(request, _cancellationTokenSource?.Token ?? CancellationToken.None);
             
             if (!response.IsSuccessStatusCode)
             {
@@ -202,10 +211,12 @@ public class B2FileDownloader : IDisposable
                         progressCallback(totalBytesDownloaded);
                     }
 
+                    // Every byte is written before the timestamp is set, so no later write changes it.
+                    await fileStream.FlushAsync(token);
                     try
                     {
-                        // The file's timestamp is set to the manifest's time.
-                        File.SetLastWriteTime(filePath, fileItem.LastModified);
+                        // The file's timestamp is set to the manifest's time, through the open file.
+                        File.SetLastWriteTime(fileStream.SafeFileHandle, fileItem.LastModified);
                     }
                     catch (Exception ex)
                     {
@@ -219,6 +230,7 @@ public class B2FileDownloader : IDisposable
         catch (Exception ex)
         {
             Console.WriteLine($"Error downloading file {fileItem.FileName}: {ex}");
+            _failed = true;
         }
     }
 

@@ -23,7 +23,8 @@ public static class Configuration
 
 		var gotResponse = false;
 		var requestSent = false;
-		for (var i = 0; i < potentialUrls.Count;) {
+		// The loop runs on while a found server is still to be reported, even after the last URL.
+		for (var i = 0; i < potentialUrls.Count || gotResponse;) {
 			if (gotResponse) {
 				onComplete?.Invoke();
 				return;
@@ -33,16 +34,20 @@ public static class Configuration
 				var url = potentialUrls[i];
 				requestSent = true;
 
+				// requestSent is cleared only after the index has moved on, since the loop reads both
+				// from another thread.
 				Engine.Get(url + "server/status", (statusResponse) => {
-					requestSent = false;
 					if (gotResponse || statusResponse == null) {
 						i++;
+						requestSent = false;
 						return;
 					}
 
 					try {
 						var status = JsonConvert.DeserializeObject<ServerStatus>(statusResponse);
 						if (status == null || status.Status != ServerStatus.STATUS_OK) {
+							i++;
+							requestSent = false;
 							return;
 						}
 
@@ -54,15 +59,16 @@ public static class Configuration
 					}
 
 					i++;
+					requestSent = false;
 				}, (ex) => {
 					Console.WriteLine("URL " + url + " threw an exception");
 					Console.WriteLine(ex.StackTrace);
-					requestSent = false;
 
 					i++;
 					if (i >= potentialUrls.Count) {
 						onComplete?.Invoke();
 					}
+					requestSent = false;
 				});
 			}
 		}
@@ -119,7 +125,7 @@ public static class Configuration
 
 		if (IsLan) {
 			// windows-tsg zu windows mappen
-			return Path.Combine(LanUrl, "content/"+buildPath + "/");
+			return LanUrl.TrimEnd('/') + "/content/" + buildPath + "/";
 		}
         return channel switch
         {

@@ -106,9 +106,10 @@ public class Engine
         }
 
         _cancellationToken = new CancellationTokenSource();
+        var token = _cancellationToken.Token;
 
-        // The token is checked only when the task is scheduled, not inside the async body, so a
-        // running index pass does not stop when the token is cancelled.
+        // A pass that a newer one has cancelled stops before it hashes and before it writes
+        // local.json and downloads; once downloading, StopAllDownloads stops it.
         Task.Factory.StartNew(async () =>
         {
             Dispatcher.UIThread.Post(() => { });
@@ -124,6 +125,8 @@ public class Engine
                 UI.SetStatusText("Error retrieving last version!");
                 return;
             }
+            if (token.IsCancellationRequested)
+                return;
 
             // Stops any B2 transfer left over before hashing starts, so files are not being
             // rewritten while they are being hashed.
@@ -137,6 +140,8 @@ public class Engine
             {
                 UI.SetProgress(progress);
             });
+            if (token.IsCancellationRequested)
+                return;
             
             // Writes local.json by plain string concatenation, so OutputFolder must already end
             // with a directory separator.
@@ -204,7 +209,7 @@ public class Engine
                             UI.ShowPlayButton();
                     });
             }
-        }, _cancellationToken.Token);
+        }, token);
     }
 
     public bool IsDownloading {get; set;}
@@ -216,6 +221,8 @@ public class Engine
     /// </summary>
     public void StopAllDownloads()
     {
+        // An index pass that has not reached its download yet stops too.
+        _cancellationToken?.Cancel();
         try
         {
             DownloadService.StopDownloads();
@@ -241,18 +248,19 @@ public class Engine
     }
 
     /// <summary>
-    /// Runs the request on a pool thread and posts the result back to the UI thread; on failure the
-    /// callback receives the exception text, not a response body.
+    /// Runs the request on a pool thread and posts the result back to the UI thread; on failure only
+    /// onException runs when one is given, else the callback receives the exception text.
     /// </summary>
     private static void SendRequest(string url, Action<string> onComplete, string requestType, string postData = null,
         Action<Exception> onException = null)
     {
         Task.Factory.StartNew(() =>
         {
-            var output = GetContentFromURL(url, requestType, postData, onException);
+            var failed = false;
+            var output = GetContentFromURL(url, requestType, postData, onException == null ? null : e => { failed = true; onException(e); });
             Console.WriteLine("Output: " + output);
 
-            if (onComplete != null)
+            if (onComplete != null && !failed)
                 Dispatcher.UIThread.Post(() => { onComplete(output); });
         });
     }
@@ -304,8 +312,8 @@ public class Engine
                 }
             }
 
-            var listResponse = (HttpWebResponse)listRequest.GetResponse();
-            var rfeader = new StreamReader(listResponse.GetResponseStream(), System.Text.Encoding.UTF8);
+            using var listResponse = (HttpWebResponse)listRequest.GetResponse();
+            using var rfeader = new StreamReader(listResponse.GetResponseStream(), System.Text.Encoding.UTF8);
             var result = rfeader.ReadToEnd();
             listResponse.Close();
             rfeader.Close();

@@ -10,12 +10,13 @@ public class FileDownloader
     private long _totalBytesDownloaded;
     private const int DownloadBufferSize = 259072;
     private bool _wasCancelled = false;
+    private bool _failed;
     public async Task DownloadFilesAsync(List<SyncFileItem> urls, string username, string password, Action<long> progressCallback, Action onComplete)
     {
         Engine.Instance.IsDownloadComplete = false;
         _totalBytesDownloaded = 0;
         _cancellationTokenSource = new CancellationTokenSource();
-        var restClient = new RestSharp.RestClient(new RestSharp.RestClientOptions
+        using var restClient = new RestSharp.RestClient(new RestSharp.RestClientOptions
         {
             Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(username, password)
         });
@@ -26,6 +27,7 @@ public class FileDownloader
         try
         {
             _wasCancelled = false;
+            _failed = false;
             foreach (var f in urls)
             {
                 await DownloadFileAsync(restClient, Configuration.BuildURL + f.FileName, Configuration.OutputFolder + f.FileName, progressCallback, _cancellationTokenSource.Token);
@@ -38,12 +40,20 @@ public class FileDownloader
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+            _failed = true;
         }
         finally
         {
             _cancellationTokenSource.Dispose();
             _cancellationTokenSource = null;
-            if (!_wasCancelled)
+            // A run with a file that failed ends as failed, not as complete; the next sync fetches
+            // what is still missing.
+            if (!_wasCancelled && _failed)
+            {
+                Engine.Instance.IsDownloading = false;
+                Engine.Instance.UI.SetStatusText("Download failed!");
+            }
+            else if (!_wasCancelled)
                 onComplete();
         }
     }
@@ -66,6 +76,7 @@ public class FileDownloader
         if (responseStream == null)
         {
             Console.WriteLine("Failed to download: " + url);
+            _failed = true;
             return;
         }
 
@@ -92,7 +103,7 @@ public class FileDownloader
             if (!string.IsNullOrEmpty(directory))
                 Directory.CreateDirectory(directory);
 
-            var restClient = new RestSharp.RestClient(new RestSharp.RestClientOptions
+            using var restClient = new RestSharp.RestClient(new RestSharp.RestClientOptions
             {
                 Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(username, password)
             });

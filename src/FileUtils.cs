@@ -20,7 +20,8 @@ public class FileUtils
     public static void IterateFilesInFolder(string folder, Action<FileIterationItem> action)
     {
         var files = Directory.GetFiles(folder, "*.*", SearchOption.AllDirectories);
-        var totalFiles = files.Length;
+        // The sync files skipped below are not counted, so the last Index equals TotalFiles.
+        var totalFiles = files.Count(file => !(file.Contains("local.json") || file.Contains("latest.json")));
         var index = 0;
         foreach (var file in files)
         {

@@ -128,7 +128,8 @@ public class SyncService
             var localFile = local.Files.FirstOrDefault(p => p.FileName == latestFile.FileName);
             if (localFile != null)
             {
-                if (localFile.FileSize != latestFile.FileSize)
+                // In LAN mode local files are not hashed, so only their size is compared there.
+                if (localFile.FileSize != latestFile.FileSize || (!Configuration.IsLan && localFile.Hash != latestFile.Hash))
                     output.Add(latestFile);
             }
             else

@@ -109,8 +109,12 @@ def manifest(build):
             stat = os.stat(path)
             digest = hashlib.md5()
             with open(path, "rb") as f:
-                while chunk := f.read(1024 * 1024):
-                    digest.update(chunk)
+                # Hashed as the launcher hashes its local files: a file over 1 MiB by its first and
+                # last 512 KiB.
+                if stat.st_size > 1024 * 1024:
+                    digest.update(f.read(512 * 1024))
+                    f.seek(-512 * 1024, os.SEEK_END)
+                digest.update(f.read())
             newest = max(newest, stat.st_mtime)
             files.append({"FileName": os.path.relpath(path, build).replace(os.sep, "/"), "Hash": digest.hexdigest(),
                           "FileSize": stat.st_size, "LastModified": iso(stat.st_mtime)})
