@@ -35,8 +35,8 @@ public class AccountsService
             {
                 var content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json");
         
-                // HttpClient reports an unreachable server as HttpRequestException, which rejects
-                // the promise.
+                // Any failure, an unreachable server or a reply that is not JSON, rejects the
+                // promise.
                 HttpResponseMessage response = await client.PostAsync(Configuration.AuthenticationEndpoint, content);
 
                 if (response.IsSuccessStatusCode)
@@ -80,7 +80,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (HttpRequestException e)
+            catch (Exception e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);
@@ -146,7 +146,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (HttpRequestException e)
+            catch (Exception e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);
@@ -212,7 +212,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (HttpRequestException e)
+            catch (Exception e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);
@@ -292,7 +292,7 @@ public class AccountsService
                     promise.Reject(new Exception("Failed to perform login"));
                 }
             }
-            catch (HttpRequestException e)
+            catch (Exception e)
             {
                 promise.Reject(e);
                 Console.WriteLine("Error occurred: " + e.Message);

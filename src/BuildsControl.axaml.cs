@@ -69,8 +69,8 @@ public partial class BuildsControl : UserControl
                     } else {
                         Engine.Instance.UI.ShowPlayButton();
                     }
-                    return;
                 }
+                return;
             }
             Channels.Children.Clear();
             if (Configuration.IsLan)
@@ -127,7 +127,7 @@ public partial class BuildsControl : UserControl
                 if (channelDetails != null)
                 {
                     if (channelDetails.BuildDate != DateTime.MinValue)
-                        dateString = channelDetails.BuildDate.ToString("dd/MM/yyyy hh:mm:ss");
+                        dateString = channelDetails.BuildDate.ToString("dd/MM/yyyy HH:mm:ss");
                     long fileSize = channelDetails.TotalSize;
                     // Bytes to whole megabytes, truncated: 524288000 bytes gives 500 MB, and
                     // 1048575 bytes gives 0 MB.
@@ -200,6 +200,7 @@ if (button != null)
         Progress.IsVisible = false;
         StatusLabel.IsVisible = false;
         PlayButton.IsVisible = false;
+        ServerDropdown.IsVisible = false;
         CancelButton.IsVisible = false;
         TitleLabel.IsVisible = true;
         SubtitleLabel.IsVisible = true;
@@ -228,7 +229,7 @@ if (button != null)
         if (String.IsNullOrWhiteSpace(Engine.Instance.RoomNumber))
         {
             PlayButton.IsVisible = true;
-            ServerDropdown.IsVisible = false;
+            ServerDropdown.IsVisible = true;
             Engine.Instance.DisableBuildsClick = false;
             Engine.Instance.UI.MainWindow.BuildsControl.RefreshChannelsDisplay();
             FillServers();
@@ -254,10 +255,13 @@ if (button != null)
     }
     public void FillServers()
     {
+        // Detached while the list is refilled, so resetting the source does not clear the chosen
+        // server, and attached once again at the end.
+        ServerDropdown.SelectionChanged -= OnServerSelected;
         Servers = ServerList.GetServers();
         ServerDropdown.ItemsSource = Servers;
         ServerDropdown.ItemTemplate = new FuncDataTemplate<ServerModel>((item, _) 
-            => new TextBlock { Text = item.Name }, true);
+            => new TextBlock { Text = item?.Name }, false);
 
         // With an empty server list the dropdown and Engine.Instance.SelectedServer are left as
         // they were.
@@ -270,10 +274,11 @@ if (button != null)
             Engine.Instance.SelectedServer = selected;
         }
 
-        ServerDropdown.SelectionChanged += (_, __) =>
-        {
-            Engine.Instance.SelectedServer = ServerDropdown.SelectedItem as ServerModel;
-        };
+        ServerDropdown.SelectionChanged += OnServerSelected;
+    }
+    private void OnServerSelected(object sender, SelectionChangedEventArgs e)
+    {
+        Engine.Instance.SelectedServer = ServerDropdown.SelectedItem as ServerModel;
     }
     private void OnSignout(object sender, RoutedEventArgs e)
     {

@@ -167,8 +167,8 @@ public partial class MainWindow : Window
 
     private void OnLoginModeChanged(object sender, bool isLanMode)
     {
-        // This text is not localized, and ApplyLocalization later sets the same button to the
-        // localized LAN label whatever the current mode.
+        // The credentials text is not localized; ApplyLocalization keeps the label of the current
+        // mode.
         LanConnectButton.Content = isLanMode ? "Login using credentials" : "Connect to WoU Box";
     }
 
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
     private void ApplyLocalization()
     {
         // buttons / labels
-        LanConnectButton.Content = Localization.T("ConnectToWoUBox");
+        LanConnectButton.Content = LoginControl.LanConnectPanel.IsVisible ? "Login using credentials" : Localization.T("ConnectToWoUBox");
 
         LanguageLabelText.Text = Localization.T("LanguageLabel");
         ServerLabelText.Text = Localization.T("ServerLabel");

@@ -60,42 +60,43 @@ public class ProcessService
 
         try
         {
-            string extraArgs = "";
+            // A list, so each value reaches the game as one argument whatever characters it holds.
+            var extraArgs = new List<string>();
             
             if (!string.IsNullOrEmpty(Engine.Instance.RoomNumber))
             {
-                extraArgs += "-room " + Engine.Instance.RoomNumber;
+                extraArgs.AddRange(["-room", Engine.Instance.RoomNumber]);
             }
             else if (!string.IsNullOrEmpty(Engine.Instance.Token))
             {
-                extraArgs += $"-join {Engine.Instance.Token} -server Staging";
+                extraArgs.AddRange(["-join", Engine.Instance.Token, "-server", "Staging"]);
             }
 
             if (Engine.Instance.IsAdmin)
             {
-                extraArgs += " -admin";
+                extraArgs.Add("-admin");
             }
             if (Configuration.IsLan)
             {
-                extraArgs = "-lan " + Configuration.LanUrl;
+                extraArgs = ["-lan", Configuration.LanUrl];
             }
 
             if (!string.IsNullOrEmpty(Engine.Instance.Email))
             {
-                extraArgs += " -email " + Engine.Instance.Email.ToString();
+                extraArgs.AddRange(["-email", Engine.Instance.Email.ToString()]);
             }
 
             if (!string.IsNullOrWhiteSpace(Engine.Instance.SelectedLanguageCode))
             {
-                extraArgs += " -language " + Engine.Instance.SelectedLanguageCode.ToString();
+                extraArgs.AddRange(["-language", Engine.Instance.SelectedLanguageCode.ToString()]);
             }
 
             if ((Engine.Instance.SelectedServer != null) && (!string.IsNullOrWhiteSpace(Engine.Instance.SelectedServer.ServerUrl)))
             {
-                extraArgs += " -server " + Engine.Instance.SelectedServer.Name;
+                extraArgs.AddRange(["-server", Engine.Instance.SelectedServer.Name]);
             }
 
-            extraArgs += " -l";
+            extraArgs.Add("-l");
 
             if (OperatingSystem.IsMacOS())
             {
@@ -115,7 +116,7 @@ public class ProcessService
                                 Arguments = $"-R a+x \"{macosDir}\"",
                                 WorkingDirectory = path
                             };
-                            var p = Process.Start(chmod);
+                            using var p = Process.Start(chmod);
                             p?.WaitForExit(2000);
 
                             var appBundle = Path.GetFullPath(Path.Combine(macosDir, "..", ".."));
@@ -125,7 +126,7 @@ public class ProcessService
                                 Arguments = $"-r -d com.apple.quarantine \"{appBundle}\"",
                                 WorkingDirectory = path
                             };
-                            var p2 = Process.Start(xattr);
+                            using var p2 = Process.Start(xattr);
                             p2?.WaitForExit(2000);
                         }
                     }
@@ -134,18 +135,16 @@ public class ProcessService
                         // Ignore chmod/xattr failures; launch may still work.
                     }
 
-                    Console.WriteLine("Executing " + binaryPath + " " + extraArgs);
-                    _lastStartedProcess = Process.Start(new ProcessStartInfo
+                    Console.WriteLine("Executing " + binaryPath + " " + string.Join(" ", extraArgs));
+                    _lastStartedProcess = Process.Start(new ProcessStartInfo(binaryPath, extraArgs)
                     {
-                        FileName = binaryPath,
-                        Arguments = extraArgs,
                         WorkingDirectory = path
                     });
                 }
                 else
                 {
                     var runFile = FileUtils.FindFirstFile(path, "wou.sh", excludedFileNames);
-                    Console.WriteLine("Executing " + runFile + " " + extraArgs);
+                    Console.WriteLine("Executing " + runFile + " " + string.Join(" ", extraArgs));
                     // Ensure the bash launcher is executable before running it.
                     try
                     {
@@ -155,17 +154,15 @@ public class ProcessService
                             Arguments = "+x \"" + runFile + "\"",
                             WorkingDirectory = path
                         };
-                        var p = Process.Start(chmod);
+                        using var p = Process.Start(chmod);
                         p?.WaitForExit(2000);
                     }
                     catch 
                     {
                         // Ignore chmod failures; launch may still work.
                     }
-                    _lastStartedProcess = Process.Start(new ProcessStartInfo
+                    _lastStartedProcess = Process.Start(new ProcessStartInfo("/bin/bash", [runFile, ..extraArgs])
                     {
-                        FileName = "/bin/bash",
-                        Arguments = $"\"{runFile}\" {extraArgs}",
                         WorkingDirectory = path
                     });
                 }
@@ -174,11 +171,9 @@ public class ProcessService
             {
                 string runFile = FileUtils.FindFirstFile(path, "QuaviRa.exe", excludedFileNames);
 
-                Console.WriteLine("Executing " + runFile + " " + extraArgs);
-                _lastStartedProcess = Process.Start(new ProcessStartInfo
+                Console.WriteLine("Executing " + runFile + " " + string.Join(" ", extraArgs));
+                _lastStartedProcess = Process.Start(new ProcessStartInfo(runFile, extraArgs)
                 {
-                    FileName = runFile,
-                    Arguments = extraArgs,
                     WorkingDirectory = path
                 });
 

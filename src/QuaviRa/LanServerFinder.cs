@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -19,7 +20,8 @@ public class LanServerFinder
 
     private string _baseIp = "not-found";
 
-    private Dictionary<string, string> _ipStatuses = new();
+    // Written by the parallel checks of a scan while GetStatus reads it.
+    private ConcurrentDictionary<string, string> _ipStatuses = new();
 
     private const int MaxParallelRequests = 20;
     private const string ServerIpKey = "LastKnownServerIP";
@@ -112,6 +114,7 @@ public class LanServerFinder
                     if (await CheckIp(ip + "monitor/discover"))
                     {
                         promise.Resolve(ip);
+                        IsScanning = false;
                         return;
                     }
                 }
@@ -127,6 +130,7 @@ public class LanServerFinder
         {
             promise.Reject(new Exception("Could not determine local IP."));
             _baseIp = "Could not determine local IP.";
+            IsScanning = false;
             return;
         }
 
@@ -152,6 +156,7 @@ public class LanServerFinder
 
             Console.WriteLine("No running WouBox found.");
             promise.Reject(new Exception("No valid server found on the network."));
+            IsScanning = false;
         }
     }
 

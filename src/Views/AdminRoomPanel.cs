@@ -216,14 +216,15 @@ namespace QuaviRa.Launcher.Views
             if (_isEditingRoomCode)
             {
                 // Typed codes are trimmed and upper-cased to match the generated ones.
-                _currentRoomCode = _roomCodeInput!.Text?.Trim()?.ToUpper() ?? "";
+                var typedRoomCode = _roomCodeInput!.Text?.Trim()?.ToUpper() ?? "";
                 // On empty input the panel stays in edit mode with the box still shown, and only
-                // the error text changes.
-                if (string.IsNullOrWhiteSpace(_currentRoomCode))
+                // the error text changes; the stored code stays as it was.
+                if (string.IsNullOrWhiteSpace(typedRoomCode))
                 {
                     _errorLabel!.Text = "WoU code cannot be empty";
                     return;
                 }
+                _currentRoomCode = typedRoomCode;
                 _roomCodeLabel!.Text = _currentRoomCode;
                 _roomCodeLabel.IsVisible = true;
                 _roomCodeInput.IsVisible = false;

@@ -46,10 +46,9 @@ public partial class BuildButton : UserControl
         get => DateLabel.Text;
         set
         {
-            // Only this exact invariant-culture pattern is turned into relative text. Any other
-            // string, null included, is shown unchanged. "hh" is the 12-hour field, so hours 13 to
-            // 23 fail to parse and are shown raw.
-            if (DateTime.TryParseExact(value, "dd/MM/yyyy hh:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None,
+            // Only this exact invariant-culture pattern, with the 24-hour "HH" field, is turned into
+            // relative text. Any other string, null included, is shown unchanged.
+            if (DateTime.TryParseExact(value, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None,
                     out var cd))
             {
                 DateLabel.Text = StringUtils.TimeAgo(cd);

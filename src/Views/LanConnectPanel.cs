@@ -95,7 +95,7 @@ public class LanConnectPanel : ViewBase
                 new WouButton()
                     .Caption(Localization.T("Retry"))
                     .Ref(out _retryButton)
-                     .OnClick(async () => { try { await SearchForServer(); } catch (Exception) { } })
+                     .OnClick(async () => { try { await SearchForServer(); } catch (Exception ex) { OnException(ex); } })
                     .Margin(new Avalonia.Thickness(0, 20, 0, 20)),
 
                 new WouButton()

@@ -31,6 +31,9 @@ public class RoomLoginPanel : ViewBase
 
 	private async void OnLoginClicked()
 	{
+		// The code box stays disabled while a login request is pending, so Play sends only one.
+		if (!_roomCode.IsEnabled)
+			return;
 		// Empty or whitespace-only codes are rejected here, so no login request is sent for them.
 		if (string.IsNullOrWhiteSpace(_roomCode.Text))
 		{
@@ -38,6 +41,7 @@ public class RoomLoginPanel : ViewBase
 			return;
 		}
 
+		_roomCode.IsEnabled = false;
 		(await Engine.Instance.AccountsService.LoginWithRoomCode(_roomCode.Text)).Then(() =>
 		{
 			// The panel only moves on to the builds view once the room-code login succeeds.
