@@ -38,6 +38,7 @@ public class LanTests
         Assert.True(Configuration.IsLan);
         Assert.Equal(BoxUrl, Configuration.LanUrl);
         Assert.Equal(discoveries + 1, CountInStandInLog("/monitor/discover"));
+        Assert.False(Engine.Instance.LanFinder.IsScanning);
 
         Click(window, "Login using credentials");
         Assert.False(Configuration.IsLan);
@@ -82,7 +83,7 @@ public class LanTests
     }
 
     [AvaloniaFact]
-    public void Box_build_is_downloaded_into_Game_and_Play_passes_the_box()
+    public async Task Box_build_is_downloaded_into_Game_and_Play_passes_the_box()
     {
         var window = Start();
         // As where the start-up sync could not reach B2, on a network with only the box.
@@ -114,6 +115,37 @@ public class LanTests
 
         Click(window.BuildsControl, "Play");
         Assert.Equal($"-lan {BoxUrl} -language en-us -server Global -l", LaunchArguments());
+
+        // A file that the box does not hold fails the run, which then does not report completion.
+        var completed = false;
+        await Engine.Instance.LanDownloadService.DownloadFilesAsync([new() { FileName = "Data/missing.dat" }], "DOWNLOAD_USER", "DOWNLOAD_PASSWORD", _ => { }, () => completed = true);
+        Assert.False(completed);
+        WaitUntil(() => window.BuildsControl.StatusLabel.Text == "Download failed!");
+    }
+
+    [AvaloniaFact]
+    public void A_newer_sync_stops_the_one_still_reading_the_manifest()
+    {
+        var window = Start();
+        var data = Path.Combine(GameFolder, "Data", "level1.dat");
+        File.Delete(data);
+        // The first sync waits for a manifest that is held back and that lists a file the box lacks.
+        var release = new TaskCompletionSource();
+        var manifest = """{"Files":[{"FileName":"Data/late.dat","Hash":"","FileSize":1,"LastModified":"2026-01-01T00:00:00Z"}]}""";
+        Configuration.IsLan = true;
+        Configuration.LanUrl = AnswerOnce(manifest, out var asked, release.Task);
+        Engine.Instance.IndexLocalFiles();
+        WaitUntil(() => asked.IsCompleted);
+
+        Configuration.LanUrl = BoxUrl;
+        Engine.Instance.IndexLocalFiles();
+        WaitUntil(() => File.Exists(data) && Engine.Instance.IsDownloadComplete);
+        release.SetResult();
+
+        var settled = DateTime.UtcNow.AddSeconds(1);
+        WaitUntil(() => DateTime.UtcNow > settled);
+        Assert.Equal(0, CountInStandInLog("late.dat"));
+        Assert.Equal("Update successful.", window.BuildsControl.StatusLabel.Text);
     }
 
     [Fact]

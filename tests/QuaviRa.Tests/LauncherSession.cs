@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -24,6 +27,11 @@ public static class LauncherSession
 {
     private static DateTime _lastLaunch;
 
+    // Read once, at the first request: the servers of AnswerOnce are reached without the proxy.
+    static LauncherSession() => Environment.SetEnvironmentVariable("no_proxy", OwnLoopback.ToString());
+
+    private static readonly IPAddress OwnLoopback = IPAddress.Parse("127.0.0.2");
+
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static string GameFolder => Path.Combine(AppContext.BaseDirectory, "Game");
@@ -40,10 +48,7 @@ public static class LauncherSession
     /// </summary>
     public static MainWindow Start(bool waitForSync = true, string? wouToken = null)
     {
-        // ProcessService ignores a launch within three seconds of the one before.
-        var sinceLaunch = DateTime.UtcNow - _lastLaunch;
-        if (sinceLaunch < TimeSpan.FromSeconds(3.2))
-            Thread.Sleep(TimeSpan.FromSeconds(3.2) - sinceLaunch);
+        PauseAfterLaunch();
 
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("https_proxy")))
             throw new InvalidOperationException("Run the tests through stubs/with-outside-servers.sh");
@@ -110,7 +115,47 @@ public static class LauncherSession
         var file = Path.Combine(GameFolder, "launch-args.txt");
         WaitUntil(() => File.Exists(file) && File.ReadAllText(file).Length > 0);
         _lastLaunch = DateTime.UtcNow;
-        return File.ReadAllText(file).Trim();
+        var arguments = File.ReadAllText(file).Trim();
+        File.Delete(file);
+        return arguments;
+    }
+
+    /// <summary>ProcessService ignores a launch within three seconds of the one before.</summary>
+    public static void PauseAfterLaunch()
+    {
+        var sinceLaunch = DateTime.UtcNow - _lastLaunch;
+        if (sinceLaunch < TimeSpan.FromSeconds(3.2))
+            Thread.Sleep(TimeSpan.FromSeconds(3.2) - sinceLaunch);
+    }
+
+    /// <summary>
+    /// A server on a free port of a loopback address of its own, reached without the proxy: it
+    /// answers its first request, which completes asked, with 200 and this body once release has
+    /// completed. Returns its address.
+    /// </summary>
+    public static string AnswerOnce(string body, out Task asked, Task? release = null)
+    {
+        var request = new TaskCompletionSource();
+        asked = request.Task;
+        var probe = new TcpListener(OwnLoopback, 0);
+        probe.Start();
+        var address = $"http://{OwnLoopback}:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(address);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            request.SetResult();
+            await (release ?? Task.CompletedTask);
+            var bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.ContentLength64 = bytes.Length;
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+            listener.Stop();
+        });
+        return address;
     }
 
     public static T Named<T>(Control root, string name) where T : Control =>

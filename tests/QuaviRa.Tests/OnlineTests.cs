@@ -43,6 +43,12 @@ public class OnlineTests
         WaitUntil(() => ErrorText(window).Contains("502"));
         Assert.True(window.LoginControl.IsVisible);
         Assert.False(window.BuildsControl.IsVisible);
+
+        // A server that answers with a page, not JSON.
+        Engine.Instance.SelectedServer = new ServerModel { Name = "Portal", ServerUrl = AnswerOnce("<html>Sign in to this network</html>", out _).TrimEnd('/') };
+        LogInWithRoomCode(window, "WOU1");
+        WaitUntil(() => ErrorText(window).StartsWith("Unexpected character"));
+        Assert.False(window.BuildsControl.IsVisible);
     }
 
     [AvaloniaFact]
@@ -127,14 +133,38 @@ public class OnlineTests
 
         Assert.False(File.Exists(Path.Combine(AppContext.BaseDirectory, "linux-tsg", "QuaviRa.exe")));
         Assert.True(File.Exists(Path.Combine(GameFolder, "Data", "level1.dat")));
+
+        // A file that the bucket does not hold fails the run, which then does not report completion.
+        var completed = false;
+        await downloader.DownloadFilesAsync([new() { FileName = "Data/missing.dat" }], "", "", _ => { }, () => completed = true);
+        Assert.False(completed);
+
+        // A run cancelled while it authenticates leaves no token; a later single file authenticates anew.
+        var cancelled = new B2FileDownloader("<B2_KEY_ID>", "<B2_APPLICATION_KEY>", "<B2_BUCKET_NAME>");
+        var run = cancelled.DownloadFilesAsync([], "", "", _ => { }, () => { });
+        cancelled.StopDownloads();
+        await run;
+        Assert.NotNull(await cancelled.DownloadFileToPathAndReadContentAsync("latest.json", target));
     }
 
     [Fact]
-    public void Diff_takes_the_files_whose_size_differs_or_that_are_missing()
+    public void Diff_takes_the_files_whose_size_or_hash_differs_or_that_are_missing()
     {
-        var local = new SyncFileStructure { Files = { new() { FileName = "same.dat", FileSize = 10, Hash = "a" }, new() { FileName = "grown.dat", FileSize = 5 } } };
-        var latest = new SyncFileStructure { Files = { new() { FileName = "same.dat", FileSize = 10, Hash = "b" }, new() { FileName = "grown.dat", FileSize = 6 }, new() { FileName = "new.dat", FileSize = 1 } } };
+        var local = new SyncFileStructure { Files = { new() { FileName = "same.dat", FileSize = 10, Hash = "a" }, new() { FileName = "changed.dat", FileSize = 10, Hash = "---" }, new() { FileName = "grown.dat", FileSize = 5 } } };
+        var latest = new SyncFileStructure { Files = { new() { FileName = "same.dat", FileSize = 10, Hash = "a" }, new() { FileName = "changed.dat", FileSize = 10, Hash = "b" }, new() { FileName = "grown.dat", FileSize = 6 }, new() { FileName = "new.dat", FileSize = 1 } } };
 
-        Assert.Equal(new[] { "grown.dat", "new.dat" }, new SyncService().ComputeDiff(local, latest).Select(f => f.FileName));
+        Configuration.IsLan = false;
+        Assert.Equal(new[] { "changed.dat", "grown.dat", "new.dat" }, new SyncService().ComputeDiff(local, latest).Select(f => f.FileName));
+
+        // In LAN mode local files are not hashed, so only the size counts.
+        Configuration.IsLan = true;
+        try
+        {
+            Assert.Equal(new[] { "grown.dat", "new.dat" }, new SyncService().ComputeDiff(local, latest).Select(f => f.FileName));
+        }
+        finally
+        {
+            Configuration.IsLan = false;
+        }
     }
 }

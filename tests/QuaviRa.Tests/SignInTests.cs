@@ -10,11 +10,11 @@ namespace QuaviRa.Tests;
 
 public class SignInTests
 {
-    private static void SignIn(MainWindow window, string password, bool agree = true)
+    private static void SignIn(MainWindow window, string password, bool agree = true, string user = "admin")
     {
         if (window.LoginControl.RoomLoginPanel.IsEffectivelyVisible)
             Click(window, "Admin Login");
-        Type(window, "UsernameBox", "admin");
+        Type(window, "UsernameBox", user);
         Type(window, "PasswordBox", password);
         Named<CheckBox>(window, "PrivacyCheckBox").IsChecked = agree;
         Click(window, "Login");
@@ -28,10 +28,13 @@ public class SignInTests
     {
         var window = Start();
 
+        // The server chosen before signing in stays chosen, in the builds view's list too.
+        window.ServerDropdownTop.SelectedIndex = 1;
         SignIn(window, "admin-secret");
         WaitUntil(() => window.BuildsControl.IsVisible && window.BuildsControl.PlayButton.IsVisible);
+        Assert.True(window.BuildsControl.ServerDropdown.IsVisible);
         Click(window.BuildsControl, "Play");
-        Assert.Matches(@"^-join \S+ -server Staging -admin -email admin@quavira\.example -language en-us -server Global -l$", LaunchArguments());
+        Assert.Matches(@"^-join \S+ -server Staging -admin -email admin@quavira\.example -language en-us -server Brazil -l$", LaunchArguments());
 
         // After Back no download runs, so the builds view offers the channels.
         Click(window, "Back");
@@ -41,8 +44,11 @@ public class SignInTests
         Assert.All(ChannelButtons(window), b => Assert.Equal("0 MB", b.Details));
         Assert.All(ChannelButtons(window), b => Assert.NotEqual("-", b.Date));
 
+        // A changed file of the same size differs by its hash.
         var data = Path.Combine(GameFolder, "Data", "level1.dat");
-        File.Delete(data);
+        var changed = File.ReadAllBytes(data);
+        changed[0] ^= 1;
+        File.WriteAllBytes(data, changed);
         Click(ChannelButtons(window)[3], "Start");
         WaitUntil(() => window.AdminRoomPanel.IsVisible);
         Assert.Equal(File.ReadAllBytes(Path.Combine(ServedBuild, "Data", "level1.dat")), File.ReadAllBytes(data));
@@ -101,11 +107,16 @@ public class SignInTests
         var code = room.GetLogicalDescendants().OfType<TextBlock>().First(t => t.FontSize == 32);
         Assert.Matches("^[0-9A-Z]{4}$", code.Text);
 
+        var generated = code.Text;
         Click(room, "Change code");
         var input = room.GetLogicalDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible);
         input.Text = "";
         Click(room, "Save Code");
         Assert.Equal("WoU code cannot be empty", room.GetLogicalDescendants().OfType<TextBlock>().Last(t => t.Classes.Contains("errorLabel")).Text);
+        // The refused code is not stored: Play still takes the code shown.
+        Click(room, "Play");
+        Assert.StartsWith($"-room {generated} -admin", LaunchArguments());
+        PauseAfterLaunch();
         input.Text = " ab12 ";
         Click(room, "Save Code");
         Assert.Equal("AB12", code.Text);
@@ -120,6 +131,27 @@ public class SignInTests
         Click(room, "Back");
         Assert.True(window.LoginControl.IsVisible);
         Assert.False(room.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Sign_in_during_the_start_up_download_shows_its_progress_and_then_Play()
+    {
+        var big = PublishLargeFile();
+        MainWindow window;
+        try
+        {
+            window = Start(waitForSync: false);
+            Assert.True(SpinWait.SpinUntil(() => Engine.Instance.IsDownloading, 30000));
+            SignIn(window, "player8-secret", user: "player8");
+            WaitUntil(() => window.BuildsControl.IsVisible && window.BuildsControl.Progress.IsVisible);
+            Assert.Empty(ChannelButtons(window));
+        }
+        finally
+        {
+            File.Delete(big);
+        }
+
+        WaitUntil(() => window.BuildsControl.PlayButton.IsVisible);
     }
 
     [AvaloniaFact]

@@ -34,5 +34,8 @@ public class StartTests
             Assert.Equal(File.ReadAllBytes(Path.Combine(ServedBuild, file)), File.ReadAllBytes(Path.Combine(GameFolder, file)));
         // Updated in place, so the earlier install's execute bit stays.
         Assert.True(File.GetUnixFileMode(Path.Combine(GameFolder, "QuaviRa.exe")).HasFlag(UnixFileMode.UserExecute));
+        // Each file gets the manifest's time, the served file's to the second.
+        var served = File.GetLastWriteTimeUtc(Path.Combine(ServedBuild, "Data/level1.dat"));
+        Assert.Equal(served.AddTicks(-(served.Ticks % TimeSpan.TicksPerSecond)), File.GetLastWriteTimeUtc(Path.Combine(GameFolder, "Data/level1.dat")));
     }
 }
