@@ -117,10 +117,7 @@ public class B2FileDownloader : IDisposable
             _cancellationTokenSource = null;
             
             if (!_wasCancelled && _failed)
-            {
-                Engine.Instance.IsDownloading = false;
-                Engine.Instance.UI.SetStatusText("Download failed!");
-            }
+                Engine.Instance.ReportDownloadFailed();
             else if (!_wasCancelled)
                 onComplete.Invoke();
         }

@@ -235,6 +235,16 @@ public class Engine
         catch { }
     }
 
+    /// <summary>
+    /// Ends a download run in which a file failed: nothing is downloading any more, and the status
+    /// says so instead of reporting completion.
+    /// </summary>
+    public void ReportDownloadFailed()
+    {
+        IsDownloading = false;
+        UI.SetStatusText("Download failed!");
+    }
+
     public void EnsureFileStructure()
     {
         try

@@ -49,10 +49,7 @@ public class FileDownloader
             // A run with a file that failed ends as failed, not as complete; the next sync fetches
             // what is still missing.
             if (!_wasCancelled && _failed)
-            {
-                Engine.Instance.IsDownloading = false;
-                Engine.Instance.UI.SetStatusText("Download failed!");
-            }
+                Engine.Instance.ReportDownloadFailed();
             else if (!_wasCancelled)
                 onComplete();
         }

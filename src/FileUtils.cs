@@ -19,14 +19,13 @@ public class FileUtils
     //resursively parse the specified directory and call action on each file name
     public static void IterateFilesInFolder(string folder, Action<FileIterationItem> action)
     {
-        var files = Directory.GetFiles(folder, "*.*", SearchOption.AllDirectories);
-        // The sync files skipped below are not counted, so the last Index equals TotalFiles.
-        var totalFiles = files.Count(file => !(file.Contains("local.json") || file.Contains("latest.json")));
+        // The sync files are left out before counting, so the last Index equals TotalFiles.
+        var files = Directory.GetFiles(folder, "*.*", SearchOption.AllDirectories)
+            .Where(file => !(file.Contains("local.json") || file.Contains("latest.json"))).ToArray();
+        var totalFiles = files.Length;
         var index = 0;
         foreach (var file in files)
         {
-            if (file.Contains("local.json") || file.Contains("latest.json"))
-                continue;
             index++;
             var fi = new FileInfo(file);
             if (action != null)
