@@ -98,6 +98,7 @@ public class LanTests
                 statuses.Add(window.BuildsControl.StatusLabel.Text);
         };
         File.WriteAllText("woubox.txt", BoxUrl);
+        var boxDownloads = CountInStandInLog($"GET {BoxUrl}content/linux/Data/level1.dat");
 
         Click(window, "Connect to WoU Box");
         WaitUntil(() => window.BuildsControl.Channels.Children.OfType<BuildButton>().SingleOrDefault()?.Enabled == true);
@@ -110,7 +111,7 @@ public class LanTests
         WaitUntil(() => window.BuildsControl.PlayButton.IsVisible);
 
         Assert.Equal(File.ReadAllBytes(Path.Combine(ServedBuild, "Data", "level1.dat")), File.ReadAllBytes(data));
-        Assert.Equal(1, CountInStandInLog($"GET {BoxUrl}content/linux/Data/level1.dat"));
+        Assert.Equal(boxDownloads + 1, CountInStandInLog($"GET {BoxUrl}content/linux/Data/level1.dat"));
         Assert.Contains(statuses, s => s.StartsWith("Downloading from WoU.Box ("));
 
         Click(window.BuildsControl, "Play");

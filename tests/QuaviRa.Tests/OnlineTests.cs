@@ -106,10 +106,11 @@ public class OnlineTests
         Assert.Equal("Bitte warten Sie, während das Spiel heruntergeladen wird", window.BuildsControl.TitleLabel.Text);
 
         window.ServerDropdownTop.SelectedIndex = 1;
+        var brazilLogins = CountInStandInLog("POST http://203.0.113.6//users/LoginWithFirstNotConnectedUser");
         LogInWithRoomCode(window, "WOU1");
 
         Assert.EndsWith("-language de -server Brazil -l", LaunchArguments());
-        Assert.Equal(1, CountInStandInLog("POST http://203.0.113.6//users/LoginWithFirstNotConnectedUser"));
+        Assert.Equal(brazilLogins + 1, CountInStandInLog("POST http://203.0.113.6//users/LoginWithFirstNotConnectedUser"));
     }
 
     [AvaloniaFact]
