@@ -137,21 +137,21 @@ public class SignInTests
     public void Sign_in_during_the_start_up_download_shows_its_progress_and_then_Play()
     {
         var big = PublishLargeFile();
-        MainWindow window;
         try
         {
-            window = Start(waitForSync: false);
+            var window = Start(waitForSync: false);
             Assert.True(SpinWait.SpinUntil(() => Engine.Instance.IsDownloading, 30000));
             SignIn(window, "player8-secret", user: "player8");
             WaitUntil(() => window.BuildsControl.IsVisible && window.BuildsControl.Progress.IsVisible);
             Assert.Empty(ChannelButtons(window));
+            // The large file is still served until the download has ended, as it may not have
+            // been asked for yet.
+            WaitUntil(() => window.BuildsControl.PlayButton.IsVisible);
         }
         finally
         {
             File.Delete(big);
         }
-
-        WaitUntil(() => window.BuildsControl.PlayButton.IsVisible);
     }
 
     [AvaloniaFact]
