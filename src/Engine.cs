@@ -112,16 +112,12 @@ public class Engine
         // local.json and downloads; once downloading, StopAllDownloads stops it.
         Task.Factory.StartNew(async () =>
         {
-            Dispatcher.UIThread.Post(() => { });
-
             UI.SetStatusText("Retrieving latest patch definition...");
 
             var serverResult = SyncService.LoadLatestDefinition();
 
             if (serverResult == null)
             {
-                Dispatcher.UIThread.Post(() => { });
-
                 UI.SetStatusText("Error retrieving last version!");
                 return;
             }
@@ -135,7 +131,6 @@ public class Engine
             var localStructure = SyncService.ComputeLocalHashes(Configuration.OutputFolder, s =>
             {
                 UI.SetStatusText(s);
-                Dispatcher.UIThread.Post(() => { });
             }, (progress) =>
             {
                 UI.SetProgress(progress);
@@ -323,10 +318,10 @@ public class Engine
             }
 
             using var listResponse = (HttpWebResponse)listRequest.GetResponse();
-            using var rfeader = new StreamReader(listResponse.GetResponseStream(), System.Text.Encoding.UTF8);
-            var result = rfeader.ReadToEnd();
+            using var reader = new StreamReader(listResponse.GetResponseStream(), System.Text.Encoding.UTF8);
+            var result = reader.ReadToEnd();
             listResponse.Close();
-            rfeader.Close();
+            reader.Close();
 
             return result;
         }

@@ -234,9 +234,8 @@ public class LanServerFinder
                 string json = await response.Content.ReadAsStringAsync();
                 if (IsValidJsonWithVersion(json))
                 {
-                    var resIp = baseUrl;
                     _ipStatuses[baseUrl] = "success";
-                    Console.WriteLine("Found WouBox at " + resIp);
+                    Console.WriteLine("Found WouBox at " + baseUrl);
 
                     // save the found ip to our woubox.txt
                     try
@@ -251,7 +250,7 @@ public class LanServerFinder
                     // ensure that we only accept the first valid result
                     if (promise.CurState == PromiseState.Pending)
                     {
-                        promise.Resolve(resIp);
+                        promise.Resolve(baseUrl);
                         IsScanning = false;
                         _scanCancellationToken?.Cancel();
                     }
