@@ -49,7 +49,7 @@ public class AccountsService
 
                     if (loginResult == null)
                     {
-                        promise.Reject(new Exception($"Cannot connect to server"));
+                        promise.Reject(new Exception("Cannot connect to server"));
                         return promise;
                     }
                     
@@ -59,7 +59,7 @@ public class AccountsService
                     if (!loginResult.IsOk())
                     {
                         promise.Reject(new Exception(loginResult.Message));
-                        Console.WriteLine($"Cannot login: " + loginResult.Message);
+                        Console.WriteLine("Cannot login: " + loginResult.Message);
                         return promise;
                     }
 
@@ -118,14 +118,14 @@ public class AccountsService
 
                     if (loginResult == null)
                     {
-                        promise.Reject(new Exception($"Cannot connect to server"));
+                        promise.Reject(new Exception("Cannot connect to server"));
                         return promise;
                     }
                     
                     if (!loginResult.IsOk())
                     {
                         promise.Reject(new Exception(loginResult.Message));
-                        Console.WriteLine($"Cannot login: " + loginResult.Message);
+                        Console.WriteLine("Cannot login: " + loginResult.Message);
                         return promise;
                     }
                     
@@ -184,14 +184,14 @@ public class AccountsService
 
                     if (loginResult == null)
                     {
-                        promise.Reject(new Exception($"Cannot connect to server"));
+                        promise.Reject(new Exception("Cannot connect to server"));
                         return promise;
                     }
                     
                     if (!loginResult.IsOk())
                     {
                         promise.Reject(new Exception(loginResult.Message));
-                        Console.WriteLine($"Cannot login: " + loginResult.Message);
+                        Console.WriteLine("Cannot login: " + loginResult.Message);
                         return promise;
                     }
                     
@@ -264,14 +264,14 @@ public class AccountsService
 
                     if (loginResult == null)
                     {
-                        promise.Reject(new Exception($"Cannot connect to server"));
+                        promise.Reject(new Exception("Cannot connect to server"));
                         return promise;
                     }
                     
                     if (!loginResult.IsOk())
                     {
                         promise.Reject(new Exception(loginResult.Message));
-                        Console.WriteLine($"Cannot login: " + loginResult.Message);
+                        Console.WriteLine("Cannot login: " + loginResult.Message);
                         return promise;
                     }
                     

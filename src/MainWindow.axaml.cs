@@ -100,7 +100,7 @@ public partial class MainWindow : Window
 
     public void DisplayRegister()
     {
-        Launcher.LaunchUriAsync(new Uri("https://playtest.example/register"));
+        Launcher.LaunchUriAsync(new Uri(Constants.RegisterUrl));
     }
 
     public void DisplayLogin()

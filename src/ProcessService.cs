@@ -83,12 +83,12 @@ public class ProcessService
 
             if (!string.IsNullOrEmpty(Engine.Instance.Email))
             {
-                extraArgs.AddRange(["-email", Engine.Instance.Email.ToString()]);
+                extraArgs.AddRange(["-email", Engine.Instance.Email]);
             }
 
             if (!string.IsNullOrWhiteSpace(Engine.Instance.SelectedLanguageCode))
             {
-                extraArgs.AddRange(["-language", Engine.Instance.SelectedLanguageCode.ToString()]);
+                extraArgs.AddRange(["-language", Engine.Instance.SelectedLanguageCode]);
             }
 
             if ((Engine.Instance.SelectedServer != null) && (!string.IsNullOrWhiteSpace(Engine.Instance.SelectedServer.ServerUrl)))

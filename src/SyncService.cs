@@ -37,7 +37,7 @@ public class SyncService
                 localHashCache.Files.Add(entry);
 
                 if (progressNotifyAction != null)
-                    progressNotifyAction((float)f.Index / (float)f.TotalFiles);
+                    progressNotifyAction((float)f.Index / f.TotalFiles);
             }
         );
         sw.Stop();
@@ -92,7 +92,7 @@ public class SyncService
             SyncFileStructure latestRemoteSyncFileDef = null;
             try
             {
-                string latestJsonName = "latest.json";
+                string latestJsonName = Configuration.LatestSyncFile;
                 string latestJsonDef;
                 var outStr = latestJsonName;
                 // Every channel button loads its definition at once into the same local file, so
