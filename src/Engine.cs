@@ -17,7 +17,7 @@ namespace QuaviRa.Launcher;
 public class Engine
 {
     private static readonly object SyncRoot = new object();
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _cancellationTokenSource;
     private static volatile Engine instance;
 
     public UIManager UI { get; } = new UIManager();
@@ -99,14 +99,14 @@ public class Engine
     /// </summary>
     public void IndexLocalFiles(bool IsIncremental = false)
     {
-        if (_cancellationToken != null)
+        if (_cancellationTokenSource != null)
         {
-            _cancellationToken.Cancel();
+            _cancellationTokenSource.Cancel();
             StopAllDownloads();
         }
 
-        _cancellationToken = new CancellationTokenSource();
-        var token = _cancellationToken.Token;
+        _cancellationTokenSource = new CancellationTokenSource();
+        var token = _cancellationTokenSource.Token;
 
         // A pass that a newer one has cancelled stops before it hashes and before it writes
         // local.json and downloads; once downloading, StopAllDownloads stops it.
@@ -217,7 +217,7 @@ public class Engine
     public void StopAllDownloads()
     {
         // An index pass that has not reached its download yet stops too.
-        _cancellationToken?.Cancel();
+        _cancellationTokenSource?.Cancel();
         try
         {
             DownloadService.StopDownloads();
@@ -291,36 +291,36 @@ public class Engine
     {
         try
         {
-            var listRequest = (HttpWebRequest)WebRequest.Create(url);
-            listRequest.MaximumAutomaticRedirections = 4;
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.MaximumAutomaticRedirections = 4;
             // In HttpWebRequest this limit is counted in kilobytes, so response headers may total
             // about 4 KB.
-            listRequest.MaximumResponseHeadersLength = 4;
-            listRequest.Method = method;
+            request.MaximumResponseHeadersLength = 4;
+            request.Method = method;
 
-            listRequest.Credentials = CredentialCache.DefaultCredentials;
-            listRequest.UseDefaultCredentials = true;
-            listRequest.UserAgent = "UnityPlayer / 4.3.0f4(http://unity3d.com)";
-            listRequest.Timeout = 100000;
-            listRequest.PreAuthenticate = true;
+            request.Credentials = CredentialCache.DefaultCredentials;
+            request.UseDefaultCredentials = true;
+            request.UserAgent = "UnityPlayer / 4.3.0f4(http://unity3d.com)";
+            request.Timeout = 100000;
+            request.PreAuthenticate = true;
             
             if (method == "POST" && postData != null)
             {
-                listRequest.ContentType = "application/json";
+                request.ContentType = "application/json";
 
                 // ASCII encoding turns any non-ASCII character in the JSON body into '?'.
                 var data = System.Text.Encoding.ASCII.GetBytes(postData); 
 
-                using (var stream = listRequest.GetRequestStream())
+                using (var stream = request.GetRequestStream())
                 {
                     stream.Write(data, 0, data.Length);
                 }
             }
 
-            using var listResponse = (HttpWebResponse)listRequest.GetResponse();
-            using var reader = new StreamReader(listResponse.GetResponseStream(), System.Text.Encoding.UTF8);
+            using var response = (HttpWebResponse)request.GetResponse();
+            using var reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
             var result = reader.ReadToEnd();
-            listResponse.Close();
+            response.Close();
             reader.Close();
 
             return result;

@@ -97,7 +97,7 @@ public class FileUtils
 
             DirectoryInfo directory = new DirectoryInfo(folderPath);
 
-            FileInfo oldestFile = directory
+            FileInfo firstFile = directory
                 .GetFiles(mask)
                 .Where(file => excludeFileNames == null || !excludeFileNames.Any(excludeName =>
                     string.Equals(file.Name, excludeName, StringComparison.OrdinalIgnoreCase)))
@@ -105,7 +105,7 @@ public class FileUtils
                 .ToArray()
                 .FirstOrDefault();
 
-            return oldestFile?.FullName ?? string.Empty;
+            return firstFile?.FullName ?? string.Empty;
         }
         catch (Exception ex)
         {

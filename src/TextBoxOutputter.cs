@@ -7,14 +7,14 @@ namespace QuaviRa.Launcher
 {
     public class TextBoxOutputter : TextWriter
     {
-        TextBlock textBox = null;
+        TextBlock textBlock = null;
 
         StreamWriter streamWriter;
 
         public TextBoxOutputter(TextBlock output)
         {
-            textBox = output;
-            var logFileStream = new FileStream($"./wou.log", FileMode.Append);
+            textBlock = output;
+            var logFileStream = new FileStream("./wou.log", FileMode.Append);
             streamWriter = new StreamWriter(logFileStream)
             {
                 AutoFlush = true
@@ -27,7 +27,7 @@ namespace QuaviRa.Launcher
             streamWriter?.Write(value);
             Dispatcher.UIThread.Post(() =>
             {
-                textBox.Text += value;
+                textBlock.Text += value;
             });
         }
         public override Encoding Encoding

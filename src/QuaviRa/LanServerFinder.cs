@@ -16,7 +16,7 @@ public class LanServerFinder
     private const int TimeoutMs = 100;
 
 
-    private CancellationTokenSource _scanCancellationToken = new();
+    private CancellationTokenSource _scanCancellationTokenSource = new();
 
     private string _baseIp = "not-found";
 
@@ -43,8 +43,8 @@ public class LanServerFinder
         _scanCompletedTargets = 0;
         _scanTotalTargets = 0;
 
-        _scanCancellationToken.Cancel();
-        _scanCancellationToken = new CancellationTokenSource();
+        _scanCancellationTokenSource.Cancel();
+        _scanCancellationTokenSource = new CancellationTokenSource();
 
         await StartNetworkScan(promise);
 
@@ -142,13 +142,13 @@ public class LanServerFinder
             string baseIp = localIp[..(localIp.LastIndexOf('.') + 1)];
             _baseIp = baseIp;
             Console.WriteLine("Scanning ip range " + _baseIp + "1-254");
-            await ScanNetworkAsync(baseIp, promise, _scanCancellationToken.Token);
+            await ScanNetworkAsync(baseIp, promise, _scanCancellationTokenSource.Token);
         }
 
         Console.WriteLine("Scanning complete");
         if (promise.CurState != PromiseState.Resolved)
         {
-            if (_scanCancellationToken is { IsCancellationRequested: true })
+            if (_scanCancellationTokenSource is { IsCancellationRequested: true })
             {
                 IsScanning = false;
                 return;
@@ -163,7 +163,7 @@ public class LanServerFinder
 
     private async void CheckStoredServer(string ip, Promise<string> promise)
     {
-        await CheckServerAsync(ip, true, false, promise, _scanCancellationToken.Token);
+        await CheckServerAsync(ip, true, false, promise, _scanCancellationTokenSource.Token);
         if (promise.CurState != PromiseState.Resolved)
         {
             await StartNetworkScan(promise);
@@ -252,7 +252,7 @@ public class LanServerFinder
                     {
                         promise.Resolve(baseUrl);
                         IsScanning = false;
-                        _scanCancellationToken?.Cancel();
+                        _scanCancellationTokenSource?.Cancel();
                     }
 
                     return;
@@ -364,7 +364,7 @@ public class LanServerFinder
     public async Task StopScanning()
     {
         IsScanning = false;
-        if (_scanCancellationToken != null) await _scanCancellationToken.CancelAsync();
+        if (_scanCancellationTokenSource != null) await _scanCancellationTokenSource.CancelAsync();
     }
 
     private StringBuilder _builder = new();
