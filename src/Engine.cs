@@ -101,7 +101,6 @@ public class Engine
     {
         if (_cancellationTokenSource != null)
         {
-            _cancellationTokenSource.Cancel();
             StopAllDownloads();
         }
 
@@ -320,8 +319,6 @@ public class Engine
             using var response = (HttpWebResponse)request.GetResponse();
             using var reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
             var result = reader.ReadToEnd();
-            response.Close();
-            reader.Close();
 
             return result;
         }
